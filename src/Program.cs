@@ -25,7 +25,7 @@ static class Program
         }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) Platform.Native.NativeMethods.SetProcessDpiAwarenessContext(Platform.Native.NativeMethods.DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2);
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
         // Встроенный ffmpeg из бандла кладём в AppData (v1.0.4), чтобы рядом с exe ничего не было.

@@ -13,6 +13,10 @@ public interface ITrayIcon
     event Action OpenSettingsRequested;
     event Action OpenFolderRequested;
     event Action ExitRequested;
+    event Action StopRecordingRequested;
+    event Action ToggleFoldersRequested;
+    event Action LoginRequested;
+    event Action LogoutRequested;
     void Show();
     void Hide();
     void SetRecording(bool recording);

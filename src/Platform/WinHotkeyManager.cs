@@ -57,13 +57,13 @@ public sealed class WinHotkeyManager : IHotkeyManager
         // in settings), every key goes on unchanged.
         if (nCode >= 0 && !_suspended)
         {
-            var msg = wParam.ToInt32();
+            var msg = (int)wParam;
             if (msg == NativeMethods.WM_KEYDOWN || msg == NativeMethods.WM_SYSKEYDOWN)
             {
                 var data = Marshal.PtrToStructure<NativeMethods.KBDLLHOOKSTRUCT>(lParam);
                 // Modifiers come from GetKeyState at callback time, so pressing Ctrl alone has its
                 // own vk code and matches only a binding with that key.
-                var hk = new Hotkey(CurrentModifiers(), (int)data.vkCode);
+                var hk = new Hotkey(CurrentModifiers(), (int)data.vkCode, "");
                 if (_bindings.TryGetValue(hk, out var action))
                 {
                     Dispatch(action);

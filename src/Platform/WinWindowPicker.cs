@@ -70,16 +70,16 @@ public sealed class WinWindowPicker : IWindowPicker
             _hookProc = MouseHookProc;
             // The low-level mouse hook catches a click inside the hole cut by ApplyRegion, where
             // OnMouseDown never fires.
-            _mouseHook = NativeMethods.SetWindowsHookEx(NativeMethods.WH_MOUSE_LL, _hookProc, nint.Zero, 0);
+            _mouseHook = NativeMethods.SetWindowsHookEx(NativeMethods.WH_MOUSE_LL, _hookProc, IntPtr.Zero, 0);
         }
 
         protected override void OnHandleDestroyed(EventArgs e)
         {
             // Unhook before the handle goes, so the callback never runs against a destroyed form.
-            if (_mouseHook != nint.Zero)
+            if (_mouseHook != IntPtr.Zero)
             {
                 NativeMethods.UnhookWindowsHookEx(_mouseHook);
-                _mouseHook = nint.Zero;
+                _mouseHook = IntPtr.Zero;
             }
             _trackTimer.Stop();
             _trackTimer.Dispose();
@@ -198,7 +198,7 @@ public sealed class WinWindowPicker : IWindowPicker
         {
             rect = default;
             nint self = Handle;
-            nint found = nint.Zero;
+            nint found = IntPtr.Zero;
             PixelRect foundRect = default;
             // EnumWindows goes through top-level windows from the top of the Z order down, so the
             // first window that contains the point is the one visible under the cursor.
@@ -214,9 +214,9 @@ public sealed class WinWindowPicker : IWindowPicker
                 if (pt.X >= wr.X && pt.X < wr.Right && pt.Y >= wr.Y && pt.Y < wr.Bottom)
                 { found = hWnd; foundRect = wr; return false; }
                 return true;
-            }, nint.Zero);
+            }, IntPtr.Zero);
 
-            if (found == nint.Zero) return false;
+            if (found == IntPtr.Zero) return false;
             rect = foundRect;
             return true;
         }
@@ -248,8 +248,8 @@ public sealed class WinWindowPicker : IWindowPicker
             // class. The pick then covers only the page, not the tabs and toolbar.
             if (!cls.ToString().StartsWith("Chrome_WidgetWin_", StringComparison.Ordinal)) return null;
 
-            nint content = NativeMethods.FindWindowEx(hWnd, nint.Zero, "Chrome_RenderWidgetHostHWND", null);
-            if (content == nint.Zero) return null;
+            nint content = NativeMethods.FindWindowEx(hWnd, IntPtr.Zero, "Chrome_RenderWidgetHostHWND", null);
+            if (content == IntPtr.Zero) return null;
             if (!NativeMethods.GetWindowRect(content, out NativeMethods.RECT cr) || cr.Width <= 0 || cr.Height <= 0) return null;
 
             var rect = new PixelRect(cr.Left, cr.Top, cr.Width, cr.Height);

@@ -12,6 +12,8 @@ namespace ScreenShh.Core.Services;
 
 public sealed class CodexCliResult
 {
+    public bool Success { get; set; }
+    public string Command { get; set; } = "";
     public int ExitCode { get; set; }
     public string Stdout { get; set; } = "";
     public string Stderr { get; set; } = "";
@@ -38,7 +40,6 @@ public sealed class CodexCliExecutor
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
-            StandardInputEncoding = Encoding.UTF8,
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8,
             CreateNoWindow = true
@@ -63,7 +64,10 @@ public sealed class CodexCliExecutor
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        await process.StandardInput.WriteAsync(prompt);
+        // The prompt goes to the child as UTF-8 whatever the console's code page.
+        var stdin = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false));
+        await stdin.WriteAsync(prompt);
+        await stdin.FlushAsync();
         // Closing stdin marks the end of the prompt; without it the child would wait for more
         // input.
         process.StandardInput.Close();
@@ -74,7 +78,7 @@ public sealed class CodexCliExecutor
         // A missing or unreadable output file leaves FinalMessage empty instead of failing the
         // run.
         try { if (File.Exists(outputFile)) final = (await File.ReadAllTextAsync(outputFile, token)).Trim(); } catch { }
-        return new CodexCliResult { ExitCode = process.ExitCode, Stdout = stdout.ToString(), Stderr = stderr.ToString(), FinalMessage = final, DurationMs = sw.ElapsedMilliseconds };
+        return new CodexCliResult { Success = process.ExitCode == 0, Command = $"{fileName} {string.Join(" ", startInfo.ArgumentList)}", ExitCode = process.ExitCode, Stdout = stdout.ToString(), Stderr = stderr.ToString(), FinalMessage = final, DurationMs = sw.ElapsedMilliseconds };
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ public sealed class ServerIntegrationService
 
         try
         {
-            _client.RestoreSession(saved.Value.url, saved.Value.token);
+            _client.RestoreSession(saved.Value.Url, saved.Value.Token);
             var valid = await _client.ValidateSessionAsync();
             // Only a validated session raises StateChanged; every other path clears the stored
             // credentials.

@@ -168,7 +168,7 @@ public sealed class FoldersForm : WebForm
         bool isVideo = f.TryGetProperty("isDefaultVideoTarget", out var dv) && dv.ValueKind == JsonValueKind.True;
         bool isFav = f.TryGetProperty("isScreenshhFavorite", out var fv) && fv.ValueKind == JsonValueKind.True;
         var hb = new StringBuilder();
-        hb.Append($"<div class=\"card\" onclick=\"window.Native.post({{type:'openUrl',url:'{url}'}})\">");
+        hb.Append($"<div class=\"card\" data-id=\"{NetEsc(f.GetProperty("id").GetRawText())}\" data-project=\"{NetEsc(GetString(f, "project"))}\" onclick=\"window.Native.post({{type:'openUrl',url:'{url}'}})\">");
         hb.Append("<div class=\"card-cover\">");
         if (hasCover)
             hb.Append($"<img src=\"{cover}\" />");

@@ -1,0 +1,7 @@
+namespace ScreenShh.Abstraction;
+
+public interface IAutostart
+{
+    bool IsEnabled();
+    void SetEnabled(bool enabled);
+}
