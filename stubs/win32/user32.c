@@ -7,6 +7,7 @@
 #include <X11/Xproto.h>
 #include <X11/keysym.h>
 #include <X11/extensions/record.h>
+#include <X11/extensions/XRes.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -132,8 +133,8 @@ int UnhookWindowsHookEx(nint hh)
     pthread_join(h->th, NULL);
     XRecordDisableContext(h->ctl, h->ctx);
     XRecordFreeContext(h->ctl, h->ctx);
+    XCloseDisplay(h->ctl);      /* sends the disable, so the data connection gets its last reply */
     XCloseDisplay(h->data);
-    XCloseDisplay(h->ctl);
     hooks_live--;
     free(h);
     return 1;
@@ -195,22 +196,30 @@ int IsIconic(nint w)
     return iconic;
 }
 
+/* _NET_WM_PID, else the X-Resource extension's pid of the window's client (Mono's forms set no
+   _NET_WM_PID). */
 uint32_t GetWindowThreadProcessId(nint w, uint32_t *pid)
 {
-    unsigned long n; uint32_t v = 0;
+    unsigned long n; uint32_t v = 0; long num = 0; XResClientIdValue *ids = NULL;
+    XResClientIdSpec spec = { w, XRES_CLIENT_ID_PID_MASK };
     long *p = disp() ? (long *)prop(w, "_NET_WM_PID", XA_CARDINAL, &n) : NULL;
     if (p) { v = (uint32_t)p[0]; XFree(p); }
+    else if (dpy && XResQueryClientIds(dpy, 1, &spec, &num, &ids) == Success) {
+        for (long i = 0; i < num; i++) if (XResGetClientPid(&ids[i]) > 0) v = XResGetClientPid(&ids[i]);
+        XResClientIdsDestroy(num, ids);
+    }
     if (pid) *pid = v;
     return v;
 }
 
-/* Root-relative geometry of the window. */
+/* Root-relative geometry of the window, border included. */
 int GetWindowRect(nint w, RECT *r)
 {
     XWindowAttributes a; Window child; int x, y;
     if (!w || !disp() || !XGetWindowAttributes(dpy, w, &a)
         || !XTranslateCoordinates(dpy, w, a.root, 0, 0, &x, &y, &child)) return 0;
-    r->left = x; r->top = y; r->right = x + a.width; r->bottom = y + a.height;
+    x -= a.border_width; y -= a.border_width;
+    r->left = x; r->top = y; r->right = x + a.width + 2 * a.border_width; r->bottom = y + a.height + 2 * a.border_width;
     return 1;
 }
 
