@@ -12,6 +12,7 @@ public sealed class WinScreenCapture : IScreenCapture
 {
     public CaptureResult CaptureRegion(PixelRect region)
     {
+        LetScreenSettle();
         using var bmp = new Bitmap(region.Width, region.Height, PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(bmp))
             g.CopyFromScreen(region.X, region.Y, 0, 0, new Size(region.Width, region.Height));
@@ -40,6 +41,16 @@ public sealed class WinScreenCapture : IScreenCapture
         using (var g = Graphics.FromImage(bmp))
             g.DrawImage(full, new Rectangle(0, 0, crop.Width, crop.Height), crop, GraphicsUnit.Pixel);
         return Save(bmp);
+    }
+
+    /// <summary>
+    /// The picker, the selector and the hidden toolbar were just closed: their window requests are
+    /// sent, and the windows beneath get a moment to repaint before the pixels are read.
+    /// </summary>
+    static void LetScreenSettle()
+    {
+        Application.DoEvents();
+        Thread.Sleep(150);
     }
 
     static CaptureResult Save(Bitmap bmp)

@@ -4,7 +4,7 @@ using ScreenShh.Abstraction;
 namespace ScreenShh.Platform;
 
 /// <summary>
-/// Opens folders in Explorer, or the desktop's file manager where there is no Explorer.
+/// Opens folders in Explorer, or with xdg-open where there is no Explorer.
 /// </summary>
 public sealed class WinShell : IShell
 {
@@ -13,13 +13,16 @@ public sealed class WinShell : IShell
     public void OpenFolder(string folderPath)
     {
         Directory.CreateDirectory(folderPath);
-        Process.Start(new ProcessStartInfo(folderPath) { UseShellExecute = true })?.Dispose();
+        Start(IsWindows ? "explorer.exe" : "xdg-open", $"\"{folderPath}\"");
     }
 
     /// <summary>Explorer opens the folder with the file selected; elsewhere the folder opens.</summary>
     public void RevealFile(string filePath)
     {
-        if (IsWindows) Process.Start("explorer.exe", $"/select,\"{filePath}\"")?.Dispose();
+        if (IsWindows) Start("explorer.exe", $"/select,\"{filePath}\"");
         else OpenFolder(Path.GetDirectoryName(filePath)!);
     }
+
+    static void Start(string file, string arguments) =>
+        Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false })?.Dispose();
 }

@@ -48,7 +48,7 @@ public sealed class WinUiHost : IUiHost
                 ? new Point(x, y)
                 : new Point(wa.Left + (wa.Width - _float.Width) / 2, wa.Bottom - _float.Height - 40);
             _float.Show();
-            _float.LocationChanged += (_, _) => OnFloatMoved?.Invoke(_float.Left, _float.Top);
+            _float.LocationChanged += (_, _) => ReportFloatPlace();
             _ = _float.LoadAsync();
             return;
         }
@@ -56,6 +56,17 @@ public sealed class WinUiHost : IUiHost
     }
 
     public void HideFloat() => _float?.Hide();
+
+    /// <summary>
+    /// The place is read from the window system, since a window manager that frames the bar may
+    /// report its moves relative to the frame.
+    /// </summary>
+    private void ReportFloatPlace()
+    {
+        if (_float is not { Visible: true }) return;
+        var place = Native.NativeMethods.GetWindowRect(_float.Handle, out var r) ? new Point(r.Left, r.Top) : _float.Location;
+        OnFloatMoved?.Invoke(place.X, place.Y);
+    }
 
     public void ToggleFloat()
     {
