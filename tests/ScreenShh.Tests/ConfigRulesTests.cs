@@ -6,7 +6,6 @@ using ScreenShh.Platform;
 namespace ScreenShh.Tests;
 
 /// <summary>The rules the capture jobs rest on: names, formats, hotkey text, ffmpeg arguments, settings.</summary>
-[Collection("app-data")]
 public class ConfigRulesTests
 {
     [Fact]

@@ -1,3 +1,6 @@
+// App-data and the X display are shared by the whole process, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ScreenShh.Tests;
 
 /// <summary>
