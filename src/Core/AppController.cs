@@ -159,7 +159,7 @@ public sealed class AppController
         catch
         {
             // A failed call that ended the session shows the logged-out state.
-            if (!_server.IsLoggedIn) _ui.SetLoggedOut();
+            if (!_server.IsLoggedIn) OnServerStateChanged();
         }
     }
 
@@ -179,7 +179,8 @@ public sealed class AppController
 
     private async Task RestoreSessionAsync()
     {
-        try { await _server.TryRestoreSession(); }
+        // The folders are fetched as after a sign-in, so uploads find their folder.
+        try { if (await _server.TryRestoreSession()) RefreshFolders(); }
         catch { /* start signed out */ }
         OnServerStateChanged();
     }

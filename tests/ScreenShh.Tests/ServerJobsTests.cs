@@ -1,0 +1,203 @@
+using System.Net.Http;
+using System.Text.Json;
+using ScreenShh.Core.Services;
+using ScreenShh.Platform;
+
+namespace ScreenShh.Tests;
+
+/// <summary>
+/// Jobs 9–13 (sign-in, folders, upload after saving, sign-out) and the rules they rest on, against the
+/// team server stand-in, through WinServerClient, WinCredentialStore and ServerIntegrationService as
+/// Program.cs joins them.
+/// </summary>
+[Collection("app-data")]
+public sealed class ServerJobsTests : IDisposable
+{
+    readonly TempAppData _home = new();
+    readonly List<IDisposable> _owned = new();
+
+    ServerIntegrationService Service(out WinServerClient client)
+    {
+        client = new WinServerClient();
+        _owned.Add(client);
+        return new ServerIntegrationService(client, new WinCredentialStore());
+    }
+
+    async Task<ServerIntegrationService> SignedIn(TestTeamServer server, string login = "alice", string password = "secret")
+    {
+        var service = Service(out _);
+        Assert.True((await service.LoginAsync(server.Url, login, password)).Success);
+        await service.RefreshFoldersAsync();
+        return service;
+    }
+
+    TestTeamServer Server(string? folders = null)
+    {
+        string? seed = null;
+        if (folders != null)
+            File.WriteAllText(seed = Path.Combine(_home.Root, Guid.NewGuid() + ".json"),
+                $"{{\"users\":[{{\"login\":\"alice\",\"password\":\"secret\"}}],\"folders\":{folders}}}");
+        var server = new TestTeamServer(seed);
+        _owned.Add(server);
+        return server;
+    }
+
+    /// <summary>Distinct content each time, so the server never deduplicates it.</summary>
+    string NewFile(string name)
+    {
+        var path = Path.Combine(_home.Root, name);
+        File.WriteAllBytes(path, Guid.NewGuid().ToByteArray());
+        return path;
+    }
+
+    [Fact]
+    public async Task Sign_in_fails_on_a_wrong_password_then_stores_the_session_the_next_start_restores()
+    {
+        var server = Server();
+        var service = Service(out var client);
+        var wrong = await service.LoginAsync(server.Url, "alice", "nope");
+        Assert.False(wrong.Success);
+        Assert.Equal("wrong login or password", wrong.ErrorMessage);
+        Assert.False(client.IsLoggedIn);
+        Assert.Null(new WinCredentialStore().Load());
+
+        Assert.True((await service.LoginAsync(server.Url, "alice", "secret")).Success);
+        Assert.Equal((server.Url, client.SessionToken), new WinCredentialStore().Load());
+
+        var next = Service(out var nextClient);
+        Assert.True(await next.TryRestoreSession());
+        Assert.True(nextClient.IsLoggedIn);
+        Assert.NotNull(await next.RefreshFoldersAsync());
+    }
+
+    [Fact]
+    public async Task Folders_come_with_defaults_and_favourites_and_a_file_dropped_on_one_lands_there()
+    {
+        var server = Server();
+        var service = await SignedIn(server);
+        var folders = await service.RefreshFoldersAsync();
+        Assert.Equal(5, folders!.Total);
+        Assert.Equal(new long[] { 2 }, folders.Favorites!.Select(f => f.Id));
+        Assert.Equal($"{server.Url}/folders/4", folders.Folders!.Single(f => f.Id == 4).OpenUrl);
+
+        // As AppController hands them to FoldersForm, which reads these camelCase fields.
+        var json = JsonSerializer.Serialize(folders, WinServerClient.Json);
+        Assert.Contains("\"defaults\":{\"screenshot\":{\"folderId\":2},\"video\":{\"folderId\":4}}", json);
+        Assert.Contains("\"parentId\":2", json);
+        Assert.Contains("\"companyName\":\"Globex\"", json);
+
+        var dropped = await service.UploadAsync(NewFile("drop_a.png"), "screenshot", folderId: 4, project: "site");
+        Assert.True(dropped.Success, dropped.ErrorMessage);
+        using var http = new HttpClient();
+        Assert.Contains(dropped.Ref!.Url!, await http.GetStringAsync(folders.Folders!.Single(f => f.Id == 4).OpenUrl));
+    }
+
+    [Fact]
+    public async Task Captures_upload_to_the_default_folder_of_their_kind_and_a_failed_upload_says_why()
+    {
+        var server = Server();
+        var service = await SignedIn(server);
+        var png = NewFile("shot.png");
+        var mp4 = NewFile("clip.mp4");
+        using var http = new HttpClient();
+        foreach (var (file, kind, folder) in new[] { (png, "screenshot", 2L), (mp4, "video", 4L) })
+        {
+            var id = long.Parse(service.FindDefaultFolder(kind)!);
+            Assert.Equal(folder, id);
+            var up = await service.UploadAsync(file, kind, folderId: id, project: service.Folders.Single(f => f.Id == id).Project);
+            Assert.True(up.Success, up.ErrorMessage);
+            Assert.Equal(File.ReadAllBytes(file), await http.GetByteArrayAsync(up.Ref!.Url));
+            Assert.Contains(up.Ref.Url!, await http.GetStringAsync($"{server.Url}/folders/{folder}"));
+        }
+
+        server.Dispose();
+        var failed = await service.UploadAsync(png, "screenshot", folderId: 2);
+        Assert.False(failed.Success);
+        Assert.False(string.IsNullOrWhiteSpace(failed.ErrorMessage));
+    }
+
+    [Fact]
+    public async Task Sign_out_ends_the_session_on_the_server_clears_the_stored_one_and_says_so()
+    {
+        var server = Server();
+        var service = Service(out var client);
+        await service.LoginAsync(server.Url, "alice", "secret");
+        var token = client.SessionToken;
+        var changes = 0;
+        service.StateChanged += () => changes++;
+
+        await service.LogoutAsync();
+        Assert.False(service.IsLoggedIn);
+        Assert.Equal(1, changes);
+        Assert.Null(new WinCredentialStore().Load());
+        using var other = new WinServerClient();
+        other.RestoreSession(server.Url, token);
+        Assert.False(await other.ValidateSessionAsync());
+    }
+
+    [Fact]
+    public async Task Upload_goes_to_the_default_folder_else_a_private_Главная_else_the_first_folder()
+    {
+        var main = await SignedIn(Server());
+        Assert.Equal("2", main.FindDefaultFolder("screenshot"));
+        Assert.Equal("4", main.FindDefaultFolder("video"));
+
+        var home = await SignedIn(Server("[{\"id\":7,\"name\":\"Дизайн\"},{\"id\":8,\"name\":\"главная\",\"isPrivate\":true}]"));
+        Assert.Null(home.FindDefaultFolder("screenshot"));
+        Assert.Null(home.FindDefaultFolder("video"));
+        Assert.Equal("8", home.FindFallbackFolder());
+
+        var first = await SignedIn(Server("[{\"id\":7,\"name\":\"Дизайн\"},{\"id\":8,\"name\":\"Главная\"}]"));
+        Assert.Equal("7", first.FindFallbackFolder());
+
+        Assert.Null((await SignedIn(Server("[]"))).FindFallbackFolder());
+    }
+
+    [Fact]
+    public async Task A_stored_session_that_no_longer_validates_is_cleared()
+    {
+        var server = Server();
+        var store = new WinCredentialStore();
+        store.Save(server.Url, "stale");
+        Assert.False(await Service(out var client).TryRestoreSession());
+        Assert.False(client.IsLoggedIn);
+        Assert.Null(store.Load());
+
+        store.Save("http://127.0.0.1:1", "any");
+        Assert.False(await Service(out _).TryRestoreSession());
+        Assert.Null(store.Load());
+    }
+
+    [Fact]
+    public async Task A_401_ends_the_session()
+    {
+        var server = Server();
+        async Task<ServerIntegrationService> Ended()
+        {
+            var service = await SignedIn(server);
+            using var other = new WinServerClient();
+            other.RestoreSession(server.Url, new WinCredentialStore().Load()!.Value.Token);
+            await other.LogoutAsync();
+            return service;
+        }
+
+        var listing = await Ended();
+        await Assert.ThrowsAsync<HttpRequestException>(() => listing.RefreshFoldersAsync());
+        Assert.False(listing.IsLoggedIn);
+
+        var uploading = await Ended();
+        var changes = 0;
+        uploading.StateChanged += () => changes++;
+        var up = await uploading.UploadAsync(NewFile("a.png"), "screenshot", folderId: 2);
+        Assert.False(up.Success);
+        Assert.Equal("not signed in", up.ErrorMessage);
+        Assert.False(uploading.IsLoggedIn);
+        Assert.Equal(1, changes);
+    }
+
+    public void Dispose()
+    {
+        foreach (var d in _owned) d.Dispose();
+        _home.Dispose();
+    }
+}
