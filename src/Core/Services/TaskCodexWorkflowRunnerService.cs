@@ -243,14 +243,26 @@ public sealed class TaskCodexWorkflowRunnerService
                 ? _threadStore.Get(threadKey)
                 : null;
         var threadName = BuildThreadName(run);
-        var result = await _appServerExecutor.ExecuteAsync(
-            run.Prompt ?? "",
-            cwd,
-            config,
-            resumeThreadId,
-            threadName,
-            token,
-            (readyThreadId, readyThreadName) => HandleDesktopThreadReady(config, threadKey, readyThreadId, readyThreadName, cwd));
+        CodexAppServerResult result;
+        try
+        {
+            result = await _appServerExecutor.ExecuteAsync(
+                run.Prompt ?? "",
+                cwd,
+                config,
+                resumeThreadId,
+                threadName,
+                token,
+                (readyThreadId, readyThreadName) => HandleDesktopThreadReady(config, threadKey, readyThreadId, readyThreadName, cwd));
+        }
+        catch (Exception ex)
+        {
+            // As on the CLI path, a failure to run codex is reported so the server does not keep
+            // the run claimed.
+            CodexWorkflowRunnerLog.Error($"Codex app-server execution failed for run #{run.Id}", ex);
+            await FailRunAsync(run.Id, ex.Message, new { worktreePath = cwd, command = config.CodexWorkflowCliPath, threadKey, worker = _workerId }, config, token);
+            return;
+        }
 
         // Stored again after completion in case the ready callback never fired or the id changed.
         if (ShouldReuseThread(config) && !string.IsNullOrWhiteSpace(result.ThreadId))
