@@ -238,7 +238,7 @@ public sealed class CodexAppServerExecutor
                 await _process.StandardInput.WriteLineAsync(line.AsMemory(), token);
                 await _process.StandardInput.FlushAsync();
             }
-            catch (IOException) when (_process.HasExited)
+            catch (IOException) when (_process.WaitForExit(2000))
             {
                 throw Exited();
             }
@@ -255,6 +255,7 @@ public sealed class CodexAppServerExecutor
             }
             // The server is gone: requests and the turn still waiting for it fail instead of
             // waiting forever.
+            if (_pending.IsEmpty && _turnDone.Task.IsCompleted) return;
             var gone = Exited();
             foreach (var id in _pending.Keys)
                 if (_pending.TryRemove(id, out var pending)) pending.TrySetException(gone);

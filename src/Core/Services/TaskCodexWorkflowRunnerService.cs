@@ -442,7 +442,7 @@ public sealed class TaskCodexWorkflowRunnerService
     /// path, then TASK_CODEX_CLI_CWD, then auto-detection. Mapped paths are returned without an
     /// existence check.
     /// </summary>
-    private static string? ResolveWorktree(CodexRun run, AppConfig config)
+    internal static string? ResolveWorktree(CodexRun run, AppConfig config)
     {
         var runWorktree = CleanPath(run.WorktreePath);
         if (runWorktree is not null && SysIo.Directory.Exists(runWorktree))
@@ -581,7 +581,7 @@ public sealed class TaskCodexWorkflowRunnerService
         return value.Trim().Trim('"');
     }
 
-    private static IReadOnlyDictionary<string, string> ParseProjectPathMappings(AppConfig config)
+    internal static IReadOnlyDictionary<string, string> ParseProjectPathMappings(AppConfig config)
     {
         var mappings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Entries split on newlines or ';' and use "key=path" or "key|path", with '=' preferred.
@@ -629,11 +629,12 @@ public sealed class TaskCodexWorkflowRunnerService
         return ParseProjectPathMappings(config).TryGetValue(projectKey.Trim(), out var path) ? path : null;
     }
 
-    private static IEnumerable<string> SupportedProjectKeys(AppConfig config)
+    internal static IEnumerable<string> SupportedProjectKeys(AppConfig config)
     {
         var keys = ParseProjectPathMappings(config).Keys
             .Concat(new[] { config.CodexWorkflowProjectKey })
-            .Select(key => string.IsNullOrWhiteSpace(key) ? null : key.Trim())
+            .Where(key => !string.IsNullOrWhiteSpace(key))
+            .Select(key => key.Trim())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
         // With no keys at all, one null key is returned so a single unscoped claim is still
@@ -724,7 +725,7 @@ public sealed class TaskCodexWorkflowRunnerService
         return !string.Equals(config.CodexWorkflowThreadMode, "new", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string BuildThreadKey(CodexRun run, AppConfig config)
+    internal static string BuildThreadKey(CodexRun run, AppConfig config)
     {
         // A project key present on the run is used even if blank. Unknown or empty modes give a
         // per-column key, for example "proj:column:no-column".
