@@ -243,14 +243,26 @@ public sealed class TaskCodexWorkflowRunnerService
                 ? _threadStore.Get(threadKey)
                 : null;
         var threadName = BuildThreadName(run);
-        var result = await _appServerExecutor.ExecuteAsync(
-            run.Prompt ?? "",
-            cwd,
-            config,
-            resumeThreadId,
-            threadName,
-            token,
-            (readyThreadId, readyThreadName) => HandleDesktopThreadReady(config, threadKey, readyThreadId, readyThreadName, cwd));
+        CodexAppServerResult result;
+        try
+        {
+            result = await _appServerExecutor.ExecuteAsync(
+                run.Prompt ?? "",
+                cwd,
+                config,
+                resumeThreadId,
+                threadName,
+                token,
+                (readyThreadId, readyThreadName) => HandleDesktopThreadReady(config, threadKey, readyThreadId, readyThreadName, cwd));
+        }
+        catch (Exception ex)
+        {
+            // As on the CLI path, a failure to run codex is reported so the server does not keep
+            // the run claimed.
+            CodexWorkflowRunnerLog.Error($"Codex app-server execution failed for run #{run.Id}", ex);
+            await FailRunAsync(run.Id, ex.Message, new { worktreePath = cwd, command = config.CodexWorkflowCliPath, threadKey, worker = _workerId }, config, token);
+            return;
+        }
 
         // Stored again after completion in case the ready callback never fired or the id changed.
         if (ShouldReuseThread(config) && !string.IsNullOrWhiteSpace(result.ThreadId))
@@ -430,7 +442,7 @@ public sealed class TaskCodexWorkflowRunnerService
     /// path, then TASK_CODEX_CLI_CWD, then auto-detection. Mapped paths are returned without an
     /// existence check.
     /// </summary>
-    private static string? ResolveWorktree(CodexRun run, AppConfig config)
+    internal static string? ResolveWorktree(CodexRun run, AppConfig config)
     {
         var runWorktree = CleanPath(run.WorktreePath);
         if (runWorktree is not null && SysIo.Directory.Exists(runWorktree))
@@ -569,7 +581,7 @@ public sealed class TaskCodexWorkflowRunnerService
         return value.Trim().Trim('"');
     }
 
-    private static IReadOnlyDictionary<string, string> ParseProjectPathMappings(AppConfig config)
+    internal static IReadOnlyDictionary<string, string> ParseProjectPathMappings(AppConfig config)
     {
         var mappings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Entries split on newlines or ';' and use "key=path" or "key|path", with '=' preferred.
@@ -617,11 +629,12 @@ public sealed class TaskCodexWorkflowRunnerService
         return ParseProjectPathMappings(config).TryGetValue(projectKey.Trim(), out var path) ? path : null;
     }
 
-    private static IEnumerable<string> SupportedProjectKeys(AppConfig config)
+    internal static IEnumerable<string> SupportedProjectKeys(AppConfig config)
     {
         var keys = ParseProjectPathMappings(config).Keys
             .Concat(new[] { config.CodexWorkflowProjectKey })
-            .Select(key => string.IsNullOrWhiteSpace(key) ? null : key.Trim())
+            .Where(key => !string.IsNullOrWhiteSpace(key))
+            .Select(key => key.Trim())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
         // With no keys at all, one null key is returned so a single unscoped claim is still
@@ -712,7 +725,7 @@ public sealed class TaskCodexWorkflowRunnerService
         return !string.Equals(config.CodexWorkflowThreadMode, "new", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string BuildThreadKey(CodexRun run, AppConfig config)
+    internal static string BuildThreadKey(CodexRun run, AppConfig config)
     {
         // A project key present on the run is used even if blank. Unknown or empty modes give a
         // per-column key, for example "proj:column:no-column".
