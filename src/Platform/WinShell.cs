@@ -13,7 +13,17 @@ public sealed class WinShell : IShell
     public void OpenFolder(string folderPath)
     {
         Directory.CreateDirectory(folderPath);
-        Start(IsWindows ? "explorer.exe" : "xdg-open", $"\"{folderPath}\"");
+        Open(folderPath);
+    }
+
+    /// <summary>
+    /// Hands a folder or URL to the shell. Mono's shell execute does not pass it on to xdg-open,
+    /// so xdg-open is called by name there.
+    /// </summary>
+    public static void Open(string target)
+    {
+        if (IsWindows) Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
+        else Start("xdg-open", $"\"{target}\"");
     }
 
     /// <summary>Explorer opens the folder with the file selected; elsewhere the folder opens.</summary>

@@ -272,10 +272,7 @@ public sealed class FoldersForm : WebForm
         try
         {
             if (!TryGetExternalUrl(url, out var safeUrl)) return;
-            // Mono's shell execute no longer hands URLs on to xdg-open, so it is called by name there.
-            System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
-                ? new System.Diagnostics.ProcessStartInfo { FileName = safeUrl, UseShellExecute = true }
-                : new System.Diagnostics.ProcessStartInfo("xdg-open", $"\"{safeUrl}\"") { UseShellExecute = false })?.Dispose();
+            WinShell.Open(safeUrl);
         }
         catch { }
     }
