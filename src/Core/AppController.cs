@@ -40,7 +40,7 @@ public sealed class AppController
         _hotkeys = hotkeys; _tray = tray; _ui = ui; _notifier = notifier; _configProvider = configProvider;
         _autostart = autostart; _shell = shell; _clipboard = clipboard; _screenshot = screenshot;
         _recording = recording; _server = server; _runner = runner;
-        Config = configProvider.Load().WithEnvironment();
+        Config = configProvider.Load();
     }
 
     public void Start()

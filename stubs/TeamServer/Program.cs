@@ -1,5 +1,5 @@
-// Stand-in for the team server the app signs in to: design.md section 3 (auth, folders, uploads,
-// codex-workflow runs) served for real from a seed data file, state kept in memory.
+// Stand-in for the team server the app signs in to: auth, folders, uploads and codex-workflow runs,
+// served for real from a seed data file, state kept in memory.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;

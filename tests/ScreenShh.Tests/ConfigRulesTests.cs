@@ -87,22 +87,4 @@ public class ConfigRulesTests
         File.WriteAllText(AppPaths.SettingsFile, "{ broken");
         Assert.Equal(Defaults.DefaultFps, provider.Load().Fps);
     }
-
-    [Fact]
-    public void Runner_environment_variables_stand_for_their_settings()
-    {
-        Environment.SetEnvironmentVariable("SCREENSHH_CODEX_WORKTREE_PATH", "/src/app");
-        Environment.SetEnvironmentVariable("SCREENSHH_CODEX_RUNNER_ENABLED", "false");
-        try
-        {
-            var cfg = AppConfig.CreateDefault().WithEnvironment();
-            Assert.Equal("/src/app", cfg.CodexWorkflowWorktreePath);
-            Assert.False(cfg.CodexWorkflowRunnerEnabled);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("SCREENSHH_CODEX_WORKTREE_PATH", null);
-            Environment.SetEnvironmentVariable("SCREENSHH_CODEX_RUNNER_ENABLED", null);
-        }
-    }
 }

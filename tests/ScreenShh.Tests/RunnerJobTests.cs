@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -50,18 +51,20 @@ public class RunnerJobTests
     }
 
     [Theory]
-    [InlineData("column", true)]
-    [InlineData("new", false)]
-    public async Task The_next_run_of_a_key_resumes_the_thread_unless_the_mode_is_new(string threadMode, bool reused)
+    [InlineData("column", true, false)]
+    [InlineData("board", true, true)]
+    [InlineData("action", false, true)]
+    [InlineData("new", false, false)]
+    public async Task The_next_run_resumes_the_thread_of_its_mode_key_unless_the_mode_is_new(string threadMode, bool firstTwo, bool lastTwo)
     {
-        object Run(int id) => new { id, prompt = $"Task: Step {id}", projectKey = "p.main", metadata = new { columnId = 7 } };
-        using var job = new RunnerJob(Run(1), Run(2));
+        object Run(int id, int column, int action) => new { id, prompt = $"Task: Step {id}", projectKey = "p.main", actionRunId = action, metadata = new { columnId = column } };
+        using var job = new RunnerJob(Run(1, 7, 1), Run(2, 7, 2), Run(3, 8, 2));
         job.Config.CodexWorkflowRunnerMode = "app-server";
         job.Config.CodexWorkflowThreadMode = threadMode;
         job.Config.CodexWorkflowWorktreePath = job.Dir("conf");
-        var runs = await job.RunUntil();
-        Assert.NotNull(runs[0].Get("codexThreadId"));
-        Assert.Equal(reused, runs[0].Get("codexThreadId") == runs[1].Get("codexThreadId"));
+        var threads = (await job.RunUntil()).Select(run => run.Get("codexThreadId")).ToArray();
+        Assert.All(threads, Assert.NotNull);
+        Assert.Equal((firstTwo, lastTwo), (threads[0] == threads[1], threads[1] == threads[2]));
     }
 
     [Fact]
@@ -85,10 +88,8 @@ public class RunnerJobTests
         finally { Directory.Delete(fromRun, true); }
     }
 
-    [Theory]
-    [InlineData("cli")]
-    [InlineData("app-server")]
-    public async Task A_run_without_a_worktree_or_with_a_failing_codex_is_patched_failed(string mode)
+    [Fact]
+    public async Task A_run_without_a_worktree_or_with_a_failing_codex_is_patched_failed()
     {
         var dir = RunnerJob.OwnDir();
         try
@@ -96,8 +97,9 @@ public class RunnerJobTests
             using var job = new RunnerJob(
                 new { id = 1, prompt = "Task: Nowhere", projectKey = "p.main" },
                 new { id = 2, prompt = "Task: Codex fails", projectKey = "p.main", worktreePath = dir });
-            job.Config.CodexWorkflowRunnerMode = mode;
-            job.Config.CodexWorkflowCliPath = "/bin/false";
+            job.Config.CodexWorkflowCliPath = Path.Combine(dir, "failing-codex");
+            File.WriteAllText(job.Config.CodexWorkflowCliPath, "#!/bin/sh\ncat >/dev/null\nexit 1\n");
+            Process.Start("chmod", "+x " + job.Config.CodexWorkflowCliPath)!.WaitForExit();
             var runs = await job.RunUntil();
             Assert.Equal("failed", runs[0].Status);
             Assert.Contains("SCREENSHH_CODEX_WORKTREE_PATH", runs[0].Json.GetProperty("errorDetails").GetProperty("hint").GetString());

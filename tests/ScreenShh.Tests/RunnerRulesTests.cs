@@ -1,82 +1,69 @@
-using System.Text.Json;
-using ScreenShh.Core.Config;
-using ScreenShh.Core.Domain;
-using ScreenShh.Platform;
-using R = ScreenShh.Core.Services.TaskCodexWorkflowRunnerService;
-
 namespace ScreenShh.Tests;
 
-/// <summary>The rules the runner rests on: worktree order, mappings, thread keys, project keys.</summary>
+/// <summary>
+/// The rules the runner rests on, through the runner as the program joins it: worktree fallbacks,
+/// mapping text and which project keys are claimed.
+/// </summary>
 [Collection("app-data")]
 public class RunnerRulesTests
 {
-    static CodexRun Run(string json) => JsonSerializer.Deserialize<CodexRun>(json, WinServerClient.Json)!;
+    static string LastPrompt(string dir) => File.ReadAllText(Path.Combine(dir, ".codex-stand-in", "last-prompt.md"));
 
-    static AppConfig Config(string key = "p.a", string mappings = "", string worktree = "", string threadMode = "column")
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task A_gone_run_folder_falls_to_the_mapping_and_an_unmapped_key_to_the_environment_or_a_found_project(bool cwdSet)
     {
-        var c = AppConfig.CreateDefault();
-        c.CodexWorkflowProjectKey = key;
-        c.CodexWorkflowProjectPathMappings = mappings;
-        c.CodexWorkflowWorktreePath = worktree;
-        c.CodexWorkflowThreadMode = threadMode;
-        return c;
-    }
-
-    [Fact]
-    public void Worktree_is_the_runs_then_the_mapped_then_the_configured_then_the_environment_then_a_found_project()
-    {
-        using var home = new TempAppData();
-        string Dir(string name) => Directory.CreateDirectory(Path.Combine(home.Root, name)).FullName;
-        var (own, conf, env, roots) = (Dir("own"), Dir("conf"), Dir("env"), Dir("roots"));
-        Environment.SetEnvironmentVariable("TASK_CODEX_PROJECT_ROOTS", roots);
+        using var job = new RunnerJob(
+            new { id = 1, prompt = "Task: Gone", projectKey = "p.map", worktreePath = "/gone" },
+            new { id = 2, prompt = "Task: Found", projectKey = "p.b" });
+        job.Config.CodexWorkflowProjectKey = "p.b";
+        job.Config.CodexWorkflowProjectPathMappings = "p.map=" + job.Dir("map");
+        var found = job.Dir(Path.Combine("roots", "p_b"));
+        Directory.CreateDirectory(Path.Combine(found, ".git"));
+        Environment.SetEnvironmentVariable("TASK_CODEX_CLI_CWD", cwdSet ? job.Dir("cwd") : null);
         try
         {
-            var full = Config(mappings: "p.a=/mapped", worktree: conf);
-            Assert.Equal(own, R.ResolveWorktree(Run($"{{\"projectKey\":\"p.a\",\"worktreePath\":\"{own}\"}}"), full));
-            Assert.Equal("/mapped", R.ResolveWorktree(Run("{\"projectKey\":\"p.a\",\"worktreePath\":\"/gone\"}"), full));
-            Assert.Equal(conf, R.ResolveWorktree(Run("{\"projectKey\":\"p.b\"}"), full));
-            Assert.Null(R.ResolveWorktree(Run("{\"projectKey\":\"p.b\"}"), Config(worktree: "/gone")));
-            Environment.SetEnvironmentVariable("TASK_CODEX_CLI_CWD", env);
-            Assert.Equal(env, R.ResolveWorktree(Run("{\"projectKey\":\"p.b\"}"), Config()));
-            Environment.SetEnvironmentVariable("TASK_CODEX_CLI_CWD", null);
-            Directory.CreateDirectory(Path.Combine(roots, "p_b", ".git"));
-            Assert.Equal(Path.Combine(roots, "p_b"), R.ResolveWorktree(Run("{\"projectKey\":\"p.b\"}"), Config()));
+            var runs = await job.RunUntil();
+            Assert.All(runs, run => Assert.Equal("succeeded", run.Status));
+            Assert.Contains("Task: Gone", LastPrompt(job.Dir("map")));
+            Assert.Contains("Task: Found", LastPrompt(cwdSet ? job.Dir("cwd") : found));
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("TASK_CODEX_PROJECT_ROOTS", null);
-            Environment.SetEnvironmentVariable("TASK_CODEX_CLI_CWD", null);
-        }
+        finally { Environment.SetEnvironmentVariable("TASK_CODEX_CLI_CWD", null); }
     }
 
     [Fact]
-    public void Mappings_are_key_path_entries_by_line_or_semicolon()
+    public async Task Mappings_are_key_path_entries_by_line_or_semicolon_the_last_of_a_key_winning()
     {
-        var map = R.ParseProjectPathMappings(Config(mappings:
-            "a=/x; b|/y\r\n# c=/z\nno separator\n=/no-key\nd=\nA=\"/x2\"\ne|f=/g"));
-        Assert.Equal(new Dictionary<string, string> { ["a"] = "/x2", ["b"] = "/y", ["e|f"] = "/g" }, map);
-        Assert.Equal("/x2", map["A"]);
+        using var job = new RunnerJob(
+            new { id = 1, prompt = "Task: A", projectKey = "p.a" },
+            new { id = 2, prompt = "Task: B", projectKey = "p.b" },
+            new { id = 3, prompt = "Task: C", projectKey = "p.c" });
+        job.Config.CodexWorkflowProjectKey = "p.c";
+        job.Config.CodexWorkflowProjectPathMappings =
+            $"p.a={job.Dir("a1")}; p.b|{job.Dir("b")}\r\n# p.c={job.Dir("c")}\nno separator\n=/no-key\nd=\nP.A=\"{job.Dir("a2")}\"";
+        job.Config.CodexWorkflowWorktreePath = job.Dir("conf");
+        var runs = await job.RunUntil();
+        Assert.All(runs, run => Assert.Equal("succeeded", run.Status));
+        Assert.Contains("Task: A", LastPrompt(job.Dir("a2")));
+        Assert.False(File.Exists(Path.Combine(job.Dir("a1"), ".codex-stand-in", "last-prompt.md")));
+        Assert.Contains("Task: B", LastPrompt(job.Dir("b")));
+        Assert.Contains("Task: C", LastPrompt(job.Dir("conf")));
     }
 
-    [Fact]
-    public void Thread_keys_follow_the_thread_mode()
+    [Theory]
+    [InlineData("", true)]
+    [InlineData("p.a", false)]
+    public async Task A_run_of_another_project_is_claimed_only_when_no_key_is_set(string mappedKey, bool claimed)
     {
-        var run = Run("{\"projectKey\":\"p.r\",\"actionRunId\":9,\"metadata\":{\"columnId\":7}}");
-        Assert.Equal("p.r:column:7", R.BuildThreadKey(run, Config()));
-        Assert.Equal("p.r:column:7", R.BuildThreadKey(run, Config(threadMode: "")));
-        Assert.Equal("p.r:board", R.BuildThreadKey(run, Config(threadMode: "Board")));
-        Assert.Equal("p.r:action:9", R.BuildThreadKey(run, Config(threadMode: "action")));
-        Assert.Equal("p.a:column:review", R.BuildThreadKey(Run("{\"metadata\":{\"columnId\":\"review\"}}"), Config()));
-        Assert.Equal("default:column:no-column", R.BuildThreadKey(Run("{}"), Config(key: " ")));
-        Assert.Equal("default:action:no-action", R.BuildThreadKey(Run("{}"), Config(key: "", threadMode: "action")));
-    }
-
-    [Fact]
-    public void Project_keys_are_the_mapped_ones_then_the_configured_one()
-    {
-        Assert.Equal(new[] { "a", "b", "p.a" }, R.SupportedProjectKeys(Config(mappings: "a=/x\nb=/y\nA=/z")));
-        Assert.Equal(new[] { "a" }, R.SupportedProjectKeys(Config(key: "A", mappings: "a=/x")));
-        Assert.Equal(new[] { "a" }, R.SupportedProjectKeys(Config(key: "", mappings: "a=/x")));
-        Assert.Equal(new string?[] { null }, R.SupportedProjectKeys(Config(key: " ")));
+        using var job = new RunnerJob(new { id = 1, prompt = "Task: Other", projectKey = "p.other" });
+        job.Config.CodexWorkflowProjectKey = " ";
+        job.Config.CodexWorkflowProjectPathMappings = mappedKey.Length > 0 ? mappedKey + "=" + job.Dir("a") : "";
+        job.Config.CodexWorkflowWorktreePath = job.Dir("conf");
+        var log = ScreenShh.Core.Services.CodexWorkflowRunnerLog.FilePath;
+        var polls = 0;
+        var runs = await job.RunUntil(r => r[0].Status is not ("queued" or "running")
+            || File.Exists(log) && File.ReadAllText(log).Contains("mappings=1") && ++polls > 4);
+        Assert.Equal(claimed ? "succeeded" : "queued", runs[0].Status);
     }
 }

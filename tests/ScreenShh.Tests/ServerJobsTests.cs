@@ -6,7 +6,7 @@ using ScreenShh.Platform;
 namespace ScreenShh.Tests;
 
 /// <summary>
-/// Jobs 9–13 (sign-in, folders, upload after saving, sign-out) and the rules they rest on, against the
+/// Sign-in, folders, upload after saving and sign-out, and the rules they rest on, against the
 /// team server stand-in, through WinServerClient, WinCredentialStore and ServerIntegrationService as
 /// Program.cs joins them.
 /// </summary>

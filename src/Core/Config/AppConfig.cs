@@ -60,18 +60,4 @@ public sealed class AppConfig
     public string CodexWorkflowCliPath { get; set; } = "";
 
     public static AppConfig CreateDefault() => new();
-
-    /// <summary>
-    /// SCREENSHH_CODEX_WORKTREE_PATH and SCREENSHH_CODEX_RUNNER_ENABLED, when set, stand for their
-    /// settings in the loaded config.
-    /// </summary>
-    public AppConfig WithEnvironment()
-    {
-        var worktree = Environment.GetEnvironmentVariable("SCREENSHH_CODEX_WORKTREE_PATH");
-        if (!string.IsNullOrWhiteSpace(worktree)) CodexWorkflowWorktreePath = worktree;
-        var enabled = Environment.GetEnvironmentVariable("SCREENSHH_CODEX_RUNNER_ENABLED");
-        if (!string.IsNullOrWhiteSpace(enabled))
-            CodexWorkflowRunnerEnabled = enabled.Trim() is "1" || enabled.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
-        return this;
-    }
 }

@@ -233,15 +233,8 @@ public sealed class CodexAppServerExecutor
         {
             if (_process == null) throw new InvalidOperationException("Codex app-server is not started");
             var line = JsonSerializer.Serialize(message, JsonOpts);
-            try
-            {
-                await _process.StandardInput.WriteLineAsync(line.AsMemory(), token);
-                await _process.StandardInput.FlushAsync();
-            }
-            catch (IOException) when (_process.WaitForExit(2000))
-            {
-                throw Exited();
-            }
+            await _process.StandardInput.WriteLineAsync(line.AsMemory(), token);
+            await _process.StandardInput.FlushAsync();
         }
 
         private async Task ReadStdoutAsync(CancellationToken token)
@@ -253,18 +246,7 @@ public sealed class CodexAppServerExecutor
                 if (line == null) break;
                 HandleMessage(line);
             }
-            // The server is gone: requests and the turn still waiting for it fail instead of
-            // waiting forever.
-            if (_pending.IsEmpty && _turnDone.Task.IsCompleted) return;
-            var gone = Exited();
-            foreach (var id in _pending.Keys)
-                if (_pending.TryRemove(id, out var pending)) pending.TrySetException(gone);
-            _turnDone.TrySetException(gone);
         }
-
-        private Exception Exited() => new InvalidOperationException(_process!.WaitForExit(2000)
-            ? $"Codex app-server exited with code {_process.ExitCode}"
-            : "Codex app-server closed its output");
 
         private async Task DrainStderrAsync(CancellationToken token)
         {

@@ -66,17 +66,11 @@ public sealed class CodexCliExecutor
         process.BeginErrorReadLine();
         // The prompt goes to the child as UTF-8 whatever the console's code page.
         var stdin = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false));
-        try
-        {
-            await stdin.WriteAsync(prompt);
-            await stdin.FlushAsync();
-            // Closing stdin marks the end of the prompt; without it the child would wait for more
-            // input.
-            process.StandardInput.Close();
-        }
-        // A child that exits before reading the prompt breaks the pipe; its exit code and stderr
-        // then tell what went wrong.
-        catch (IOException) { }
+        await stdin.WriteAsync(prompt);
+        await stdin.FlushAsync();
+        // Closing stdin marks the end of the prompt; without it the child would wait for more
+        // input.
+        process.StandardInput.Close();
         // Cancellation stops the wait but does not kill the process.
         await process.WaitForExitAsync(token);
         sw.Stop();

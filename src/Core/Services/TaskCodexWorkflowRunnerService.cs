@@ -243,26 +243,14 @@ public sealed class TaskCodexWorkflowRunnerService
                 ? _threadStore.Get(threadKey)
                 : null;
         var threadName = BuildThreadName(run);
-        CodexAppServerResult result;
-        try
-        {
-            result = await _appServerExecutor.ExecuteAsync(
-                run.Prompt ?? "",
-                cwd,
-                config,
-                resumeThreadId,
-                threadName,
-                token,
-                (readyThreadId, readyThreadName) => HandleDesktopThreadReady(config, threadKey, readyThreadId, readyThreadName, cwd));
-        }
-        catch (Exception ex)
-        {
-            // As on the CLI path, a failure to run codex is reported so the server does not keep
-            // the run claimed.
-            CodexWorkflowRunnerLog.Error($"Codex app-server execution failed for run #{run.Id}", ex);
-            await FailRunAsync(run.Id, ex.Message, new { worktreePath = cwd, command = config.CodexWorkflowCliPath, threadKey, worker = _workerId }, config, token);
-            return;
-        }
+        var result = await _appServerExecutor.ExecuteAsync(
+            run.Prompt ?? "",
+            cwd,
+            config,
+            resumeThreadId,
+            threadName,
+            token,
+            (readyThreadId, readyThreadName) => HandleDesktopThreadReady(config, threadKey, readyThreadId, readyThreadName, cwd));
 
         // Stored again after completion in case the ready callback never fired or the id changed.
         if (ShouldReuseThread(config) && !string.IsNullOrWhiteSpace(result.ThreadId))
@@ -442,7 +430,7 @@ public sealed class TaskCodexWorkflowRunnerService
     /// path, then TASK_CODEX_CLI_CWD, then auto-detection. Mapped paths are returned without an
     /// existence check.
     /// </summary>
-    internal static string? ResolveWorktree(CodexRun run, AppConfig config)
+    private static string? ResolveWorktree(CodexRun run, AppConfig config)
     {
         var runWorktree = CleanPath(run.WorktreePath);
         if (runWorktree is not null && SysIo.Directory.Exists(runWorktree))
@@ -581,7 +569,7 @@ public sealed class TaskCodexWorkflowRunnerService
         return value.Trim().Trim('"');
     }
 
-    internal static IReadOnlyDictionary<string, string> ParseProjectPathMappings(AppConfig config)
+    private static IReadOnlyDictionary<string, string> ParseProjectPathMappings(AppConfig config)
     {
         var mappings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Entries split on newlines or ';' and use "key=path" or "key|path", with '=' preferred.
@@ -629,7 +617,7 @@ public sealed class TaskCodexWorkflowRunnerService
         return ParseProjectPathMappings(config).TryGetValue(projectKey.Trim(), out var path) ? path : null;
     }
 
-    internal static IEnumerable<string> SupportedProjectKeys(AppConfig config)
+    private static IEnumerable<string> SupportedProjectKeys(AppConfig config)
     {
         var keys = ParseProjectPathMappings(config).Keys
             .Concat(new[] { config.CodexWorkflowProjectKey })
@@ -725,7 +713,7 @@ public sealed class TaskCodexWorkflowRunnerService
         return !string.Equals(config.CodexWorkflowThreadMode, "new", StringComparison.OrdinalIgnoreCase);
     }
 
-    internal static string BuildThreadKey(CodexRun run, AppConfig config)
+    private static string BuildThreadKey(CodexRun run, AppConfig config)
     {
         // A project key present on the run is used even if blank. Unknown or empty modes give a
         // per-column key, for example "proj:column:no-column".
