@@ -28,6 +28,7 @@ public interface IUiHost
     /// </summary>
     void SetFoldersData(string foldersJson);
     void HideFolders();
+    bool IsFoldersVisible { get; }
     void SetServerState(bool connected);
     void SetLoggedOut();
 }

@@ -122,10 +122,11 @@ public sealed class AppController
 
     // ---- Server ----
 
-    /// <summary>Signed out, the login window comes first.</summary>
+    /// <summary>Signed out, the login window comes first; an open folders window is hidden.</summary>
     public void ToggleFolders()
     {
         if (!_server.IsLoggedIn) { ShowLogin(); return; }
+        if (_ui.IsFoldersVisible) { _ui.HideFolders(); return; }
         _ui.ShowFolders();
         RefreshFolders();
     }

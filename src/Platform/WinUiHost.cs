@@ -180,5 +180,7 @@ public sealed class WinUiHost : IUiHost
 
     public void HideFolders() => _folders?.Hide();
 
+    public bool IsFoldersVisible => _folders is { IsDisposed: false, Visible: true };
+
     public void SetLoggedOut() => _folders?.SetLoggedOut();
 }

@@ -44,6 +44,14 @@ public sealed class DesktopHarness : IDisposable
         Controller = controller;
     }
 
+    /// <summary>Pumps the UI thread, where the program's awaits come back, until done or the time is up.</summary>
+    public static bool WaitFor(Func<bool> done, int ms = 15000)
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(50); }
+        return done();
+    }
+
     public string[] Saved() => Directory.Exists(SaveDir) ? Directory.GetFiles(SaveDir) : new string[0];
 
     public void ClickTray(string label) =>
@@ -76,9 +84,11 @@ public sealed class ScriptedUi : IUiHost
     public void SetRecording(bool recording, string mode) { }
     public void ShowLogin(Action<string, string, string> onLogin) { }
     public void ShowLoginResult(bool success, string? error) { }
-    public void ShowFolders() { }
-    public void SetFoldersData(string foldersJson) { }
-    public void HideFolders() { }
+    public string? FoldersJson;
+    public bool IsFoldersVisible { get; set; }
+    public void ShowFolders() => IsFoldersVisible = true;
+    public void SetFoldersData(string foldersJson) => FoldersJson = foldersJson;
+    public void HideFolders() => IsFoldersVisible = false;
     public void SetServerState(bool connected) { }
     public void SetLoggedOut() { }
 }

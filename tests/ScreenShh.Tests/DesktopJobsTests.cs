@@ -3,6 +3,7 @@ using ScreenShh.Config;
 using ScreenShh.Core.Config;
 using ScreenShh.Core.Domain;
 using ScreenShh.Platform;
+using ScreenShh.Platform.WebUi;
 
 namespace ScreenShh.Tests;
 
@@ -10,13 +11,6 @@ namespace ScreenShh.Tests;
 public class DesktopJobsTests
 {
     static readonly PreviewResult SaveAsJpg = new(true, ImageFormat.Jpg, "shot");
-
-    static bool WaitFor(Func<bool> done, int ms = 15000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(50); }
-        return done();
-    }
 
     static string[] TempCaptures() => Directory.GetFiles(AppPaths.Temp, "cap_*");
 
@@ -115,21 +109,25 @@ public class DesktopJobsTests
     {
         using var h = new DesktopHarness(new { RecordAudio = true, AudioSource = "mic" });
         h.Ui.Answer = new PreviewResult(true, ImageFormat.Png, "clip");
+        DebugLog.Open(); // as Program does with ShowDebugWindow on
         h.Controller.Start();
         h.ClickTray(Strings.MenuRecordRegion);
-        Assert.True(WaitFor(() => h.Notes.Kinds.Contains(NotificationKind.RecordingStarted)));
+        Assert.True(DesktopHarness.WaitFor(() => h.Notes.Kinds.Contains(NotificationKind.RecordingStarted)));
         Thread.Sleep(1500);
         h.Controller.CaptureRegion();
         Assert.Equal("Busy: " + Strings.BusyRecordingHint, h.Notes.Log.Last());
 
         h.Notes.Press(HotkeyAction.RecordToggle);
-        Assert.True(WaitFor(() => h.Saved().Length == 1), string.Join("\n", h.Notes.Log));
+        Assert.True(DesktopHarness.WaitFor(() => h.Saved().Length == 1), string.Join("\n", h.Notes.Log));
         Assert.Equal(Path.Combine(h.SaveDir, "clip.mp4"), h.Saved()[0]);
         var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries stream=codec_type -of csv=p=0 \"{h.Saved()[0]}\"")
         { UseShellExecute = false, RedirectStandardOutput = true })!;
         var streams = probe.StandardOutput.ReadToEnd();
         Assert.Contains("video", streams);
         Assert.Contains("audio", streams);
+        var debugText = Application.OpenForms.OfType<DebugLog>().Single().Controls.OfType<TextBox>().Single().Text;
+        DebugLog.CloseWindow();
+        Assert.Contains("Output #0, mp4", debugText);
     }
 
     [Fact]
@@ -178,7 +176,7 @@ public class DesktopJobsTests
         cfg.FloatY = 90;
         var ui = new WinUiHost { GetConfig = () => cfg };
         ui.ShowFloat();
-        Assert.True(WaitFor(() => ui.IsFloatVisible));
+        Assert.True(DesktopHarness.WaitFor(() => ui.IsFloatVisible));
         var form = Application.OpenForms.OfType<ScreenShh.Platform.WebUi.FloatForm>().Single();
         Assert.Equal(new Point(140, 90), form.Location);
         ui.ToggleFloat();
@@ -199,7 +197,7 @@ public class DesktopJobsTests
         {
             Thread.Sleep(300);
             Process.Start("xdotool", "key ctrl+F2")!.WaitForExit();
-            Assert.True(WaitFor(() => pressed.Count == 1, 5000));
+            Assert.True(DesktopHarness.WaitFor(() => pressed.Count == 1, 5000));
             hotkeys.SetSuspended(true);
             Process.Start("xdotool", "key ctrl+F2")!.WaitForExit();
             Thread.Sleep(500);

@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
+using ScreenShh.Core.Domain;
 using ScreenShh.Core.Services;
 using ScreenShh.Platform;
 
@@ -71,25 +72,33 @@ public sealed class ServerJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task Folders_come_with_defaults_and_favourites_and_a_file_dropped_on_one_lands_there()
+    public void Folders_come_with_defaults_and_favourites_the_button_toggles_them_and_a_file_dropped_on_one_lands_there()
     {
         var server = Server();
-        var service = await SignedIn(server);
-        var folders = await service.RefreshFoldersAsync();
-        Assert.Equal(5, folders!.Total);
+        using var h = new DesktopHarness();
+        var login = h.Controller.DoLoginAsync(server.Url, "alice", "secret");
+        Assert.True(DesktopHarness.WaitFor(() => login.IsCompleted));
+        h.Controller.ToggleFolders();
+        Assert.True(h.Ui.IsFoldersVisible);
+        Assert.True(DesktopHarness.WaitFor(() => h.Ui.FoldersJson is not null));
+        var json = h.Ui.FoldersJson!;
+        var folders = JsonSerializer.Deserialize<FoldersResponse>(json, WinServerClient.Json)!;
+        Assert.Equal(5, folders.Total);
         Assert.Equal(new long[] { 2 }, folders.Favorites!.Select(f => f.Id));
-        Assert.Equal($"{server.Url}/folders/4", folders.Folders!.Single(f => f.Id == 4).OpenUrl);
-
-        // As AppController hands them to FoldersForm, which reads these camelCase fields.
-        var json = JsonSerializer.Serialize(folders, WinServerClient.Json);
+        var openUrl = folders.Folders!.Single(f => f.Id == 4).OpenUrl!;
+        Assert.Equal($"{server.Url}/folders/4", openUrl);
+        // FoldersForm reads these camelCase fields.
         Assert.Contains("\"defaults\":{\"screenshot\":{\"folderId\":2},\"video\":{\"folderId\":4}}", json);
         Assert.Contains("\"parentId\":2", json);
         Assert.Contains("\"companyName\":\"Globex\"", json);
+        h.Controller.ToggleFolders();
+        Assert.False(h.Ui.IsFoldersVisible);
 
-        var dropped = await service.UploadAsync(NewFile("drop_a.png"), "screenshot", folderId: 4, project: "site");
-        Assert.True(dropped.Success, dropped.ErrorMessage);
-        using var http = new HttpClient();
-        Assert.Contains(dropped.Ref!.Url!, await http.GetStringAsync(folders.Folders!.Single(f => f.Id == 4).OpenUrl));
+        // As Program hands a file dropped on folder 4 to the controller.
+        var drop = h.Controller.UploadToFolderAsync(NewFile("drop_a.png"), "screenshot", 4, "site");
+        Assert.True(DesktopHarness.WaitFor(() => drop.IsCompleted));
+        var link = h.Notes.Log.Last(l => l.StartsWith("text ")).Substring("text ".Length);
+        Assert.Contains(link, new System.Net.WebClient().DownloadString(openUrl));
     }
 
     [Fact]
