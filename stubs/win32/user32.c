@@ -13,6 +13,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/select.h>
+#include <unistd.h>
 
 typedef intptr_t nint;
 typedef struct { int32_t x, y; } POINT;
@@ -237,5 +238,27 @@ int GetClassNameW(nint w, uint16_t *buf, int max)
 nint FindWindowExW(nint parent, nint after, const uint16_t *cls, const uint16_t *title) { return 0; }
 int SetWindowRgn(nint w, nint rgn, int redraw) { return 1; }
 int ReleaseCapture(void) { return 1; }
-nint SendMessageW(nint w, int msg, nint wp, nint lp) { return 0; }
+/* WM_NCLBUTTONDOWN on HTCAPTION is Windows' move loop: the window's top-level X window (the one
+   with WM hints) follows the pointer until the left button is released. Other messages answer 0. */
+nint SendMessageW(nint w, int msg, nint wp, nint lp)
+{
+    Window root, parent, *kids, child, top = w; unsigned int n, mask; int px, py, rx, ry, x, y, wx, wy;
+    XWMHints *hints;
+    if (msg != 0xA1 || wp != 2 || !w || !disp()) return 0;
+    while (!(hints = XGetWMHints(dpy, top)) && XQueryTree(dpy, top, &root, &parent, &kids, &n)) {
+        if (kids) XFree(kids);
+        if (parent == root) break;
+        top = parent;
+    }
+    if (hints) XFree(hints);
+    root = DefaultRootWindow(dpy);
+    if (!XTranslateCoordinates(dpy, top, root, 0, 0, &x, &y, &child)
+        || !XQueryPointer(dpy, root, &root, &child, &px, &py, &wx, &wy, &mask)) return 0;
+    while (XQueryPointer(dpy, root, &root, &child, &rx, &ry, &wx, &wy, &mask) && (mask & Button1Mask)) {
+        XMoveWindow(dpy, top, x + rx - px, y + ry - py);
+        XFlush(dpy);
+        usleep(10000);
+    }
+    return 0;
+}
 nint MonitorFromPoint(POINT pt, uint32_t flags) { return 1; }

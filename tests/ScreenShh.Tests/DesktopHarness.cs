@@ -33,6 +33,11 @@ public sealed class DesktopHarness : IDisposable
         AppPaths.EnsureCreated();
         File.WriteAllText(AppPaths.SettingsFile, cfg.Insert(1, $"\"SaveDir\":{JsonSerializer.Serialize(SaveDir)}" + (cfg == "{}" ? "" : ",")));
 
+        // Mono posts through every WindowsFormsSynchronizationContext to the thread that made the
+        // first one, which in a test run need not be this test's thread; the program's awaits and
+        // posts run on the thread pool instead.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(null);
         AppController? controller = null;
         Func<AppConfig> getConfig = () => controller!.Config;
         var server = new ServerIntegrationService(ServerClient, new WinCredentialStore());

@@ -174,11 +174,20 @@ public class DesktopJobsTests
         var cfg = AppConfig.CreateDefault();
         cfg.FloatX = 140;
         cfg.FloatY = 90;
-        var ui = new WinUiHost { GetConfig = () => cfg };
+        // As Program saves the place the bar is moved to.
+        var ui = new WinUiHost { GetConfig = () => cfg, OnFloatMoved = (x, y) => { cfg.FloatX = x; cfg.FloatY = y; new WinConfigProvider().Save(cfg); } };
         ui.ShowFloat();
         Assert.True(DesktopHarness.WaitFor(() => ui.IsFloatVisible));
-        var form = Application.OpenForms.OfType<ScreenShh.Platform.WebUi.FloatForm>().Single();
+        var form = Application.OpenForms.OfType<FloatForm>().Single();
         Assert.Equal(new Point(140, 90), form.Location);
+
+        // The page's grip posts a drag while the left button is held; the bar follows the pointer.
+        var page = Path.Combine(AppPaths.Temp, "webview2");
+        Assert.True(DesktopHarness.WaitFor(() => File.Exists(Path.Combine(page, "webview2.log")) && File.ReadAllText(Path.Combine(page, "webview2.log")).Contains("float.html navigate")));
+        var person = Process.Start("xdotool", "mousemove 150 100 mousedown 1 sleep 1 mousemove 190 130 sleep 0.5 mouseup 1")!;
+        File.AppendAllText(Path.Combine(page, "float.html.inbox"), "{\"type\":\"drag\"}\n");
+        Assert.True(DesktopHarness.WaitFor(() => person.HasExited && new WinConfigProvider().Load().FloatX == 180));
+        Assert.Equal(120, new WinConfigProvider().Load().FloatY);
         ui.ToggleFloat();
         Assert.False(ui.IsFloatVisible);
         form.Close();

@@ -1,5 +1,6 @@
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using System.Text.Json;
 using ScreenShh.Config;
 
 namespace ScreenShh.Platform.WebUi;
@@ -94,9 +95,11 @@ public class WebForm : System.Windows.Forms.Form
     /// <summary>Built-in window commands handled by every UI window (drag, …).</summary>
     private bool HandleBuiltin(string json)
     {
-        // A plain substring match, so any message containing "drag" as a quoted string starts a
-        // window drag and never reaches MessageReceived.
-        if (json?.Contains("\"drag\"") == true)
+        // A message whose "type" is "drag" starts a window drag; any other message, one that is not
+        // JSON included, goes on to MessageReceived.
+        string? type = null;
+        try { using var doc = JsonDocument.Parse(json); type = doc.RootElement.GetProperty("type").GetString(); } catch { }
+        if (type == "drag")
         {
             // Queue on the UI thread instead of calling from the WebView2 callback itself.
             BeginInvoke(new Action(() =>
