@@ -48,8 +48,7 @@ public sealed class WinRecorder : IRecorder
             };
             _proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
             _proc.Exited += OnProcExited;
-            // Each stderr line goes to the debug window (on the UI thread), so ffmpeg's output and
-            // crashes can be read there.
+            // ffmpeg's output, crashes included, is shown in the debug window.
             _proc.ErrorDataReceived += (_, e) => { if (e.Data is { } line) Post(() => WebUi.DebugLog.Write(line)); };
             _proc.Start();
             // stderr must be drained asynchronously; if it is not read, ffmpeg can block once the

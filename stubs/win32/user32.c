@@ -238,8 +238,8 @@ int GetClassNameW(nint w, uint16_t *buf, int max)
 nint FindWindowExW(nint parent, nint after, const uint16_t *cls, const uint16_t *title) { return 0; }
 int SetWindowRgn(nint w, nint rgn, int redraw) { return 1; }
 int ReleaseCapture(void) { return 1; }
-/* WM_NCLBUTTONDOWN on HTCAPTION is Windows' move loop: the window's top-level X window (the one
-   with WM hints) follows the pointer until the left button is released. Other messages answer 0. */
+/* WM_NCLBUTTONDOWN on HTCAPTION: the top-level X window (with WM hints) follows the pointer until
+   the left button is released. Other messages answer 0. */
 nint SendMessageW(nint w, int msg, nint wp, nint lp)
 {
     Window root, parent, *kids, child, top = w; unsigned int n, mask; int px, py, rx, ry, x, y, wx, wy;

@@ -33,9 +33,8 @@ public sealed class DesktopHarness : IDisposable
         AppPaths.EnsureCreated();
         File.WriteAllText(AppPaths.SettingsFile, cfg.Insert(1, $"\"SaveDir\":{JsonSerializer.Serialize(SaveDir)}" + (cfg == "{}" ? "" : ",")));
 
-        // Mono posts through every WindowsFormsSynchronizationContext to the thread that made the
-        // first one, which in a test run need not be this test's thread; the program's awaits and
-        // posts run on the thread pool instead.
+        // Mono's WindowsFormsSynchronizationContext posts to the thread that made the first one,
+        // not always this test's: the program's posts run on the thread pool instead.
         WindowsFormsSynchronizationContext.AutoInstall = false;
         SynchronizationContext.SetSynchronizationContext(null);
         AppController? controller = null;
@@ -49,7 +48,6 @@ public sealed class DesktopHarness : IDisposable
         Controller = controller;
     }
 
-    /// <summary>Pumps the UI thread, where the program's awaits come back, until done or the time is up.</summary>
     public static bool WaitFor(Func<bool> done, int ms = 15000)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();

@@ -1,9 +1,6 @@
 namespace ScreenShh.Tests;
 
-/// <summary>
-/// The rules the runner rests on, through the runner as the program joins it: worktree fallbacks,
-/// mapping text and which project keys are claimed.
-/// </summary>
+/// <summary>The runner's rules, through the runner: worktree fallbacks, mappings, claimed keys.</summary>
 [Collection("app-data")]
 public class RunnerRulesTests
 {
@@ -12,31 +9,26 @@ public class RunnerRulesTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task A_gone_run_folder_falls_to_the_mapping_and_an_unmapped_key_to_the_environment_or_a_found_project(bool cwdSet)
+    public async Task An_unmapped_key_falls_to_the_environment_or_a_found_project(bool cwdSet)
     {
-        using var job = new RunnerJob(
-            new { id = 1, prompt = "Task: Gone", projectKey = "p.map", worktreePath = "/gone" },
-            new { id = 2, prompt = "Task: Found", projectKey = "p.b" });
+        using var job = new RunnerJob(new { id = 1, prompt = "Task: Found", projectKey = "p.b" });
         job.Config.CodexWorkflowProjectKey = "p.b";
-        job.Config.CodexWorkflowProjectPathMappings = "p.map=" + job.Dir("map");
         var found = job.Dir(Path.Combine("roots", "p_b"));
         Directory.CreateDirectory(Path.Combine(found, ".git"));
         Environment.SetEnvironmentVariable("TASK_CODEX_CLI_CWD", cwdSet ? job.Dir("cwd") : null);
         try
         {
-            var runs = await job.RunUntil();
-            Assert.All(runs, run => Assert.Equal("succeeded", run.Status));
-            Assert.Contains("Task: Gone", LastPrompt(job.Dir("map")));
+            Assert.Equal("succeeded", (await job.RunUntil())[0].Status);
             Assert.Contains("Task: Found", LastPrompt(cwdSet ? job.Dir("cwd") : found));
         }
         finally { Environment.SetEnvironmentVariable("TASK_CODEX_CLI_CWD", null); }
     }
 
     [Fact]
-    public async Task Mappings_are_key_path_entries_by_line_or_semicolon_the_last_of_a_key_winning()
+    public async Task Mappings_are_key_path_entries_by_line_or_semicolon_the_last_of_a_key_winning_over_a_gone_run_folder()
     {
         using var job = new RunnerJob(
-            new { id = 1, prompt = "Task: A", projectKey = "p.a" },
+            new { id = 1, prompt = "Task: A", projectKey = "p.a", worktreePath = "/gone" },
             new { id = 2, prompt = "Task: B", projectKey = "p.b" },
             new { id = 3, prompt = "Task: C", projectKey = "p.c" });
         job.Config.CodexWorkflowProjectKey = "p.c";
