@@ -61,8 +61,9 @@ public sealed class WinHotkeyManager : IHotkeyManager
             if (msg == NativeMethods.WM_KEYDOWN || msg == NativeMethods.WM_SYSKEYDOWN)
             {
                 var data = Marshal.PtrToStructure<NativeMethods.KBDLLHOOKSTRUCT>(lParam);
-                // Modifiers come from GetKeyState at callback time, so pressing Ctrl alone has its
-                // own vk code and matches only a binding with that key.
+                // Modifiers come from GetAsyncKeyState at callback time (the physical keyboard, not
+                // this thread's stale key state while another app has focus), so pressing Ctrl
+                // alone has its own vk code and matches only a binding with that key.
                 var hk = new Hotkey(CurrentModifiers(), (int)data.vkCode, "");
                 if (_bindings.TryGetValue(hk, out var action))
                 {
@@ -94,5 +95,5 @@ public sealed class WinHotkeyManager : IHotkeyManager
         return m;
     }
 
-    static bool Down(int vk) => (NativeMethods.GetKeyState(vk) & 0x8000) != 0;
+    static bool Down(int vk) => (NativeMethods.GetAsyncKeyState(vk) & 0x8000) != 0;
 }

@@ -47,7 +47,9 @@ public sealed class WinRecorder : IRecorder
                 RedirectStandardError = true
             };
             _proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
-            _proc.Exited += OnProcExited;
+            var temp = _tempPath;
+            var hasAudio = _hasAudio;
+            _proc.Exited += (sender, _) => OnProcExited((Process)sender!, temp, hasAudio);
             // ffmpeg's output, crashes included, is shown in the debug window.
             _proc.ErrorDataReceived += (_, e) => { if (e.Data is { } line) Post(() => WebUi.DebugLog.Write(line)); };
             _proc.Start();
@@ -81,16 +83,13 @@ public sealed class WinRecorder : IRecorder
         }
     }
 
-    void OnProcExited(object? sender, EventArgs e)
+    void OnProcExited(Process p, string temp, bool audio)
     {
-        // Runs on a thread-pool thread. Fields are copied first because _proc is cleared here, and
-        // events are posted to the UI thread.
-        var p = _proc;
-        _proc = null;
-        var temp = _tempPath;
-        var audio = _hasAudio;
-        var code = p?.ExitCode ?? -1;
-        p?.Dispose();
+        // Runs on a thread-pool thread, possibly after the next recording has started: it ends only
+        // its own process and file, and events are posted to the UI thread.
+        if (_proc == p) _proc = null;
+        var code = p.ExitCode;
+        p.Dispose();
 
         // A zero-length file counts as a failure, and the ffmpeg exit code is included in the
         // message.

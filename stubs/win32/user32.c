@@ -144,7 +144,7 @@ int UnhookWindowsHookEx(nint hh)
 nint CallNextHookEx(nint hh, int code, nint wp, nint lp) { return 0; }
 
 /* 0x8000 when down; VK_SHIFT/VK_CONTROL/VK_MENU stand for either side. */
-short GetKeyState(int vk)
+short GetAsyncKeyState(int vk)
 {
     char km[32];
     if (!disp()) return 0;

@@ -87,7 +87,7 @@ public class DesktopJobsTests
     }
 
     [Fact]
-    public void Cancelled_preview_or_selection_saves_nothing_and_a_held_gate_answers_busy()
+    public void Cancelled_preview_or_selection_saves_nothing_a_held_gate_answers_busy_and_a_failed_capture_frees_it()
     {
         using var h = new DesktopHarness();
         h.Ui.Answer = PreviewResult.Cancelled();
@@ -102,6 +102,18 @@ public class DesktopJobsTests
         h.Controller.CaptureRegion();
         Assert.Equal(NotificationKind.Busy, h.Notes.Kinds.Last());
         h.Gate.Exit();
+
+        // A region off the frozen frame cannot be cut from it; the toolbar comes back and the
+        // next capture goes on.
+        h.Controller.Config.FreezeScreen = true;
+        h.Ui.IsFloatVisible = true;
+        h.Selector.Rect = new PixelRect(-5000, -5000, 100, 100);
+        Assert.Throws<ArgumentException>(() => h.Controller.CaptureRegion());
+        Assert.True(h.Ui.IsFloatVisible);
+        h.Selector.Rect = new PixelRect(10, 10, 120, 80);
+        h.Controller.CaptureRegion();
+        Assert.Equal(2, h.Ui.Previews.Count);
+        Assert.Empty(TempCaptures());
     }
 
     [Fact]

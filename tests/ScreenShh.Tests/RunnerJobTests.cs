@@ -97,9 +97,7 @@ public class RunnerJobTests
             using var job = new RunnerJob(
                 new { id = 1, prompt = "Task: Nowhere", projectKey = "p.main" },
                 new { id = 2, prompt = "Task: Codex fails", projectKey = "p.main", worktreePath = dir });
-            job.Config.CodexWorkflowCliPath = Path.Combine(dir, "failing-codex");
-            File.WriteAllText(job.Config.CodexWorkflowCliPath, "#!/bin/sh\ncat >/dev/null\nexit 1\n");
-            Process.Start("chmod", "+x " + job.Config.CodexWorkflowCliPath)!.WaitForExit();
+            job.Config.CodexWorkflowCliPath = job.Codex("cat >/dev/null\nexit 1");
             var runs = await job.RunUntil();
             Assert.Equal("failed", runs[0].Status);
             Assert.Contains("SCREENSHH_CODEX_WORKTREE_PATH", runs[0].Json.GetProperty("errorDetails").GetProperty("hint").GetString());
@@ -107,6 +105,30 @@ public class RunnerJobTests
             Assert.Contains("exited with code 1", runs[1].Json.GetProperty("events")[0].GetProperty("message").GetString());
         }
         finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public async Task An_app_server_that_exits_before_answering_fails_its_run()
+    {
+        using var job = new RunnerJob(new { id = 1, prompt = "Task: Dies", projectKey = "p.main" });
+        job.Config.CodexWorkflowRunnerMode = "app-server";
+        job.Config.CodexWorkflowWorktreePath = job.Dir("conf");
+        job.Config.CodexWorkflowCliPath = job.Codex("read request\nexit 1");
+        var run = (await job.RunUntil())[0];
+        Assert.Equal("failed", run.Status);
+        Assert.Contains("exited before answering", run.Json.GetProperty("events")[0].GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task Stopping_the_runner_kills_the_codex_it_is_running()
+    {
+        using var job = new RunnerJob(new { id = 1, prompt = "Task: Long", projectKey = "p.main" });
+        job.Config.CodexWorkflowWorktreePath = job.Dir("conf");
+        var pid = Path.Combine(job.Dir("conf"), "codex.pid");
+        job.Config.CodexWorkflowCliPath = job.Codex($"echo $$ > '{pid}'\nexec sleep 300");
+        await job.RunUntil(_ => File.Exists(pid) && File.ReadAllText(pid).EndsWith("\n"));
+        var codex = "/proc/" + File.ReadAllText(pid).Trim();
+        Assert.True(DesktopHarness.WaitFor(() => !Directory.Exists(codex)), "codex still runs after Stop");
     }
 
     [Fact]
@@ -153,6 +175,15 @@ sealed class RunnerJob : IDisposable
     public static string OwnDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "screenshh-run-" + Guid.NewGuid().ToString("N"))).FullName;
 
     public string Dir(string name) => Directory.CreateDirectory(Path.Combine(_home.Root, name)).FullName;
+
+    /// <summary>A codex command that runs the given shell lines.</summary>
+    public string Codex(string script)
+    {
+        var path = Path.Combine(Dir("bin"), $"codex-{Guid.NewGuid():N}");
+        File.WriteAllText(path, "#!/bin/sh\n" + script + "\n");
+        Process.Start("chmod", "+x " + path)!.WaitForExit();
+        return path;
+    }
 
     /// <summary>
     /// Starts the runner and polls the server's runs until done says so, by default until all are

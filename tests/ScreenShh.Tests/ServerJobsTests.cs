@@ -126,6 +126,30 @@ public sealed class ServerJobsTests : IDisposable
     }
 
     [Fact]
+    public void Without_a_default_folder_a_saved_capture_goes_to_the_fallback_only_when_asked()
+    {
+        var server = Server("[{\"id\":7,\"name\":\"Дизайн\"},{\"id\":8,\"name\":\"Главная\",\"isPrivate\":true}]");
+        using var h = new DesktopHarness();
+        var login = h.Controller.DoLoginAsync(server.Url, "alice", "secret");
+        Assert.True(DesktopHarness.WaitFor(() => login.IsCompleted && h.Ui.FoldersJson is not null));
+        foreach (var upload in new[] { false, true })
+        {
+            h.Ui.Answer = new PreviewResult(true, ImageFormat.Png, upload ? "sent" : "kept", upload);
+            h.Controller.CaptureRegion();
+            h.Ui.Answer = new PreviewResult(true, ImageFormat.Png, upload ? "sent-clip" : "kept-clip", upload);
+            h.Controller.ToggleRecordRegion();
+            Thread.Sleep(1500);
+            h.Controller.ToggleRecordRegion();
+            Assert.True(DesktopHarness.WaitFor(() => h.Saved().Length == (upload ? 4 : 2)), string.Join("\n", h.Notes.Log));
+        }
+        Assert.True(DesktopHarness.WaitFor(() => h.Notes.Log.Count(l => l.StartsWith("text ")) == 2), string.Join("\n", h.Notes.Log));
+        var page = new System.Net.WebClient().DownloadString($"{server.Url}/folders/8");
+        Assert.Contains(">sent<", page);
+        Assert.Contains(">sent-clip<", page);
+        Assert.DoesNotContain("kept", page);
+    }
+
+    [Fact]
     public async Task Sign_out_ends_the_session_on_the_server_clears_the_stored_one_and_says_so()
     {
         var server = Server();

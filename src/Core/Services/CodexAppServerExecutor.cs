@@ -200,12 +200,12 @@ public sealed class CodexAppServerExecutor
             return GetString(result, "turn", "id") ?? "";
         }
 
-        public Task<(string Status, string FinalMessage, string Error)> WaitForTurnCompletedAsync(CancellationToken token)
+        public async Task<(string Status, string FinalMessage, string Error)> WaitForTurnCompletedAsync(CancellationToken token)
         {
-            // The registration is never disposed; it lives as long as the token, and cancellation
-            // turns the awaited task into a cancelled one.
-            token.Register(() => _turnDone.TrySetCanceled(token));
-            return _turnDone.Task;
+            // Cancellation turns the awaited task into a cancelled one; the registration ends with
+            // the wait.
+            using var reg = token.Register(() => _turnDone.TrySetCanceled(token));
+            return await _turnDone.Task;
         }
 
         private async Task<JsonElement> RequestAsync(string method, object? parameters, CancellationToken token)
@@ -240,18 +240,23 @@ public sealed class CodexAppServerExecutor
         private async Task ReadStdoutAsync(CancellationToken token)
         {
             if (_process == null) return;
-            while (!token.IsCancellationRequested && !_process.HasExited)
+            // Lines still buffered after the process exits are read too; the stream ends with null.
+            while (!token.IsCancellationRequested)
             {
                 var line = await _process.StandardOutput.ReadLineAsync();
                 if (line == null) break;
                 HandleMessage(line);
             }
+            // Nothing answers once the output has ended: every waiting request and the turn fail.
+            var ended = new InvalidOperationException("Codex app-server exited before answering");
+            foreach (var pending in _pending.Values) pending.TrySetException(ended);
+            _turnDone.TrySetException(ended);
         }
 
         private async Task DrainStderrAsync(CancellationToken token)
         {
             if (_process == null) return;
-            while (!token.IsCancellationRequested && !_process.HasExited)
+            while (!token.IsCancellationRequested)
             {
                 var line = await _process.StandardError.ReadLineAsync();
                 if (line == null) break;

@@ -71,13 +71,15 @@ public sealed class CodexCliExecutor
         // Closing stdin marks the end of the prompt; without it the child would wait for more
         // input.
         process.StandardInput.Close();
-        // Cancellation stops the wait but does not kill the process.
-        await process.WaitForExitAsync(token);
+        // Cancellation kills the process and its children before the wait gives up.
+        try { await process.WaitForExitAsync(token); }
+        catch (OperationCanceledException) { process.Kill(true); throw; }
         sw.Stop();
         var final = "";
         // A missing or unreadable output file leaves FinalMessage empty instead of failing the
-        // run.
+        // run; the file is removed once read.
         try { if (File.Exists(outputFile)) final = (await File.ReadAllTextAsync(outputFile, token)).Trim(); } catch { }
+        try { File.Delete(outputFile); } catch { }
         return new CodexCliResult { Success = process.ExitCode == 0, Command = $"{fileName} {string.Join(" ", startInfo.ArgumentList)}", ExitCode = process.ExitCode, Stdout = stdout.ToString(), Stderr = stderr.ToString(), FinalMessage = final, DurationMs = sw.ElapsedMilliseconds };
     }
 

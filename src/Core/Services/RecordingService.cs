@@ -200,9 +200,8 @@ public sealed class RecordingService
         var target = GetDefaultFolderForKind(kind);
         if (target != null) return target;
 
-        // The fallback applies even when the choice did not ask for an upload; uploadExplicit is
-        // not read here.
-        if (_server == null) return null;
+        // The fallback applies only when the choice asked for an upload.
+        if (_server == null || !uploadExplicit) return null;
         var fb = _server.FindFallbackFolder();
         if (fb == null) return null;
         if (!long.TryParse(fb, out var fbId)) return null;

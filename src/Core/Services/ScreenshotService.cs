@@ -44,12 +44,20 @@ public sealed class ScreenshotService
     {
         if (!_gate.TryEnter()) { _notifier.Notify(NotificationKind.Busy, null); return; }
         var floatWasVisible = _ui.IsFloatVisible;
-        _ui.HideFloat();
-        var target = _picker.PickWindow();
-        var cap = target is not null ? _capture.CaptureRegion(target.Value) : null;
-        if (floatWasVisible) _ui.ShowFloat();
-        // The gate covers only picking and capture; preview and save run after it is released.
-        _gate.Exit();
+        CaptureResult? cap;
+        try
+        {
+            _ui.HideFloat();
+            var target = _picker.PickWindow();
+            cap = target is not null ? _capture.CaptureRegion(target.Value) : null;
+        }
+        finally
+        {
+            // Restored and released even when picking or capture throws.
+            if (floatWasVisible) _ui.ShowFloat();
+            // The gate covers only picking and capture; preview and save run after it is released.
+            _gate.Exit();
+        }
         // A cancelled pick (null target) ends with no notification.
         if (cap is null) return;
         FinishImage(cap);
@@ -59,10 +67,17 @@ public sealed class ScreenshotService
     {
         if (!_gate.TryEnter()) { _notifier.Notify(NotificationKind.Busy, null); return; }
         var floatWasVisible = _ui.IsFloatVisible;
-        _ui.HideFloat();
-        var cap = AcquireRegion(_getConfig());
-        if (floatWasVisible) _ui.ShowFloat();
-        _gate.Exit();
+        CaptureResult? cap;
+        try
+        {
+            _ui.HideFloat();
+            cap = AcquireRegion(_getConfig());
+        }
+        finally
+        {
+            if (floatWasVisible) _ui.ShowFloat();
+            _gate.Exit();
+        }
         if (cap is null) return;
         FinishImage(cap);
     }
@@ -73,10 +88,17 @@ public sealed class ScreenshotService
     {
         if (!_gate.TryEnter()) { _notifier.Notify(NotificationKind.Busy, null); return; }
         var floatWasVisible = _ui.IsFloatVisible;
-        _ui.HideFloat();
-        var cap = AcquireRegion(_getConfig());
-        if (floatWasVisible) _ui.ShowFloat();
-        _gate.Exit();
+        CaptureResult? cap;
+        try
+        {
+            _ui.HideFloat();
+            cap = AcquireRegion(_getConfig());
+        }
+        finally
+        {
+            if (floatWasVisible) _ui.ShowFloat();
+            _gate.Exit();
+        }
         if (cap is null) return;
         CopyImageToClipboard(cap);
     }
@@ -222,13 +244,13 @@ public sealed class ScreenshotService
         }
     }
 
-    /// <summary>Папка по умолчанию для вида, иначе фоллбек «Главная» или первая папка.</summary>
+    /// <summary>Папка по умолчанию для вида, иначе (только по явной просьбе) фоллбек «Главная» или первая папка.</summary>
     private DefaultFolderInfo? ResolveUploadFolder(string kind, bool uploadExplicit)
     {
         var target = GetDefaultFolderForKind(kind);
         if (target != null) return target;
 
-        if (_server == null) return null;
+        if (_server == null || !uploadExplicit) return null;
         var fb = _server.FindFallbackFolder();
         if (fb == null) return null;
         if (!long.TryParse(fb, out var fbId)) return null;

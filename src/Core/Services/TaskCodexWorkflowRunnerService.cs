@@ -45,9 +45,9 @@ public sealed class TaskCodexWorkflowRunnerService
 
     public void Start()
     {
-        // A second Start while the loop is still running is a no-op, so only one poll loop exists
-        // at a time.
-        if (_loop is { IsCompleted: false })
+        // A second Start while the loop is still running is a no-op, so only one poll loop polls at
+        // a time; a loop that Stop cancelled is left to finish and a new one starts.
+        if (_loop is { IsCompleted: false } && _cts is { IsCancellationRequested: false })
         {
             return;
         }
@@ -243,14 +243,26 @@ public sealed class TaskCodexWorkflowRunnerService
                 ? _threadStore.Get(threadKey)
                 : null;
         var threadName = BuildThreadName(run);
-        var result = await _appServerExecutor.ExecuteAsync(
-            run.Prompt ?? "",
-            cwd,
-            config,
-            resumeThreadId,
-            threadName,
-            token,
-            (readyThreadId, readyThreadName) => HandleDesktopThreadReady(config, threadKey, readyThreadId, readyThreadName, cwd));
+        CodexAppServerResult result;
+        try
+        {
+            result = await _appServerExecutor.ExecuteAsync(
+                run.Prompt ?? "",
+                cwd,
+                config,
+                resumeThreadId,
+                threadName,
+                token,
+                (readyThreadId, readyThreadName) => HandleDesktopThreadReady(config, threadKey, readyThreadId, readyThreadName, cwd));
+        }
+        catch (Exception ex)
+        {
+            // As with the CLI, an app-server that fails or exits early fails its run instead of
+            // leaving it claimed.
+            CodexWorkflowRunnerLog.Error($"Codex app-server execution failed for run #{run.Id}", ex);
+            await FailRunAsync(run.Id, ex.Message, new { threadKey, worker = _workerId }, config, token);
+            return;
+        }
 
         // Stored again after completion in case the ready callback never fired or the id changed.
         if (ShouldReuseThread(config) && !string.IsNullOrWhiteSpace(result.ThreadId))

@@ -56,7 +56,7 @@ internal static class NativeMethods
     public static extern nint CallNextHookEx(nint hhk, int nCode, nint wParam, nint lParam);
 
     [DllImport("user32.dll")]
-    public static extern short GetKeyState(int nVirtKey);
+    public static extern short GetAsyncKeyState(int vKey);
 
     [DllImport("user32.dll")]
     public static extern bool GetCursorPos(out POINT lpPoint);

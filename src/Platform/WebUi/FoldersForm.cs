@@ -138,8 +138,9 @@ public sealed class FoldersForm : WebForm
                 if (!string.IsNullOrEmpty(ssName)) statusStr += $"📷 {ssName} ";
                 if (!string.IsNullOrEmpty(vidName)) statusStr += $"🎬 {vidName}";
             }
-            // Same JavaScript string escaping as the markup.
-            var statusJs = NetEsc(statusStr).Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "").Replace("\n", "");
+            // Same JavaScript string escaping as the markup, with no HTML escaping: the text goes
+            // in through textContent.
+            var statusJs = statusStr.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "").Replace("\n", "");
             // The count reads as (shown/total), plus a star count when there are favorites, e.g.
             // (12/30 ★3).
             var script = $"document.getElementById('count').textContent='({topLevel.Count}/{total}{(favsArr.Count > 0 ? $" ★{favsArr.Count}" : "")})';document.getElementById('statusText').textContent='{statusJs}';document.getElementById('content').innerHTML='{html}';document.getElementById('loading').style.display='none';";

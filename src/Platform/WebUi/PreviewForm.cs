@@ -249,7 +249,12 @@ public sealed class PreviewForm : WebForm
                 Hide();
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // A copy or save that failed (a busy clipboard, an unwritable file) is shown; the window
+            // stays open so the person can try again.
+            MessageBox.Show(ex.Message, "ScreenShh — ошибка UI", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     private string BuildPayload()
