@@ -16,9 +16,9 @@ public sealed class WinClipboard : IClipboard
         using var fileStream = new FileStream(imagePath, FileMode.Open, FileAccess.Read);
         using var source = Image.FromStream(fileStream);
         // Copying into a new Bitmap detaches the image from the stream, so the file is unlocked
-        // once the using blocks end.
-        using var bmp = new Bitmap(source);
-        Clipboard.SetImage(bmp);
+        // once the using blocks end. The copy is left to the clipboard, not disposed: under Mono it
+        // is read only when another program pastes it.
+        Clipboard.SetImage(new Bitmap(source));
     }
 
     public void SetText(string text)

@@ -205,16 +205,14 @@ public sealed class PreviewForm : WebForm
                     var bytes = FromDataUrl(dataUrl);
                     using var ms = new MemoryStream(bytes);
                     using var img = System.Drawing.Image.FromStream(ms);
-                    using var bmp = new System.Drawing.Bitmap(img);
-                    System.Windows.Forms.Clipboard.SetImage(bmp);
+                    System.Windows.Forms.Clipboard.SetImage(new System.Drawing.Bitmap(img));
                 }
                 else if (_request is not null && File.Exists(_request.MediaPath) && !_request.IsVideo)
                 {
                     // Blank / unmodified — copy original file
                     using var fs  = new FileStream(_request.MediaPath, FileMode.Open, FileAccess.Read);
                     using var img = System.Drawing.Image.FromStream(fs);
-                    using var bmp = new System.Drawing.Bitmap(img);
-                    System.Windows.Forms.Clipboard.SetImage(bmp);
+                    System.Windows.Forms.Clipboard.SetImage(new System.Drawing.Bitmap(img));
                 }
                 // Notify backend as cancelled so the editor closes (file already saved)
                 _onResult(PreviewResult.Cancelled());
