@@ -8,8 +8,6 @@ namespace ScreenShh.Platform;
 public sealed class WinRecorder : IRecorder
 {
     Process? _proc;
-    string _tempPath = "";
-    bool _hasAudio;
     SynchronizationContext? _ui;
 
     public bool IsRecording => _proc != null && !_proc.HasExited;
@@ -26,14 +24,14 @@ public sealed class WinRecorder : IRecorder
         // ffmpeg arguments.
         var ext = string.IsNullOrWhiteSpace(container) ? "mp4" : container.ToLowerInvariant();
         Config.AppPaths.EnsureCreated();
-        _tempPath = Path.Combine(Config.AppPaths.Temp, $"rec_{Guid.NewGuid():N}.{ext}");
+        var tempPath = Path.Combine(Config.AppPaths.Temp, $"rec_{Guid.NewGuid():N}.{ext}");
 
         var gdi = Config.FfmpegConfig.RegionArgs(region.X, region.Y, region.Width, region.Height);
         var audioIn = Config.FfmpegConfig.AudioInput(AudioName(audio));
-        // Recorded so the result can say whether the file has an audio track; an empty audio input
+        // Kept so the result can say whether the file has an audio track; an empty audio input
         // means video only.
-        _hasAudio = !string.IsNullOrEmpty(audioIn);
-        var args = Config.FfmpegConfig.RecordArgs(fps, quality, gdi, audioIn, _tempPath, ext);
+        var hasAudio = !string.IsNullOrEmpty(audioIn);
+        var args = Config.FfmpegConfig.RecordArgs(fps, quality, gdi, audioIn, tempPath, ext);
 
         try
         {
@@ -47,9 +45,7 @@ public sealed class WinRecorder : IRecorder
                 RedirectStandardError = true
             };
             _proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
-            var temp = _tempPath;
-            var hasAudio = _hasAudio;
-            _proc.Exited += (sender, _) => OnProcExited((Process)sender!, temp, hasAudio);
+            _proc.Exited += (sender, _) => OnProcExited((Process)sender!, tempPath, hasAudio);
             // ffmpeg's output, crashes included, is shown in the debug window.
             _proc.ErrorDataReceived += (_, e) => { if (e.Data is { } line) Post(() => WebUi.DebugLog.Write(line)); };
             _proc.Start();
