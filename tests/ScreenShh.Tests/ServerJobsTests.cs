@@ -140,7 +140,8 @@ public sealed class ServerJobsTests : IDisposable
             h.Controller.ToggleRecordRegion();
             Thread.Sleep(1500);
             h.Controller.ToggleRecordRegion();
-            Assert.True(DesktopHarness.WaitFor(() => h.Saved().Length == (upload ? 4 : 2)), string.Join("\n", h.Notes.Log));
+            // The video's file is in place a moment before its preview releases the gate.
+            Assert.True(DesktopHarness.WaitFor(() => h.Saved().Length == (upload ? 4 : 2) && !h.Gate.IsBusy), string.Join("\n", h.Notes.Log));
         }
         Assert.True(DesktopHarness.WaitFor(() => h.Notes.Log.Count(l => l.StartsWith("text ")) == 2), string.Join("\n", h.Notes.Log));
         var page = new System.Net.WebClient().DownloadString($"{server.Url}/folders/8");
