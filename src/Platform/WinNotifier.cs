@@ -1,5 +1,6 @@
 using System.Windows.Forms;
 using ScreenShh.Abstraction;
+using ScreenShh.Config;
 using ScreenShh.Core.Domain;
 
 namespace ScreenShh.Platform;
@@ -17,7 +18,7 @@ public sealed class WinNotifier : INotifier
         // If the mapping gives no text, the title is repeated as the body, because a balloon with
         // empty text is not shown.
         if (string.IsNullOrEmpty(text)) text = title;
-        if (string.IsNullOrEmpty(title)) title = "ScreenShh";
+        if (string.IsNullOrEmpty(title)) title = AppInfo.DisplayName;
         _icon.BalloonTipTitle = title;
         _icon.BalloonTipText = text;
         _icon.BalloonTipIcon = icon;
@@ -29,15 +30,15 @@ public sealed class WinNotifier : INotifier
     static (string title, string text, ToolTipIcon icon) Map(NotificationKind kind, string detail)
         => kind switch
         {
-            NotificationKind.ScreenshotSaved => ("Скриншот сохранён", detail, ToolTipIcon.Info),
-            NotificationKind.ScreenshotCopied => ("Скриншот скопирован", string.IsNullOrEmpty(detail) ? "Изображение в буфере обмена." : detail, ToolTipIcon.Info),
-            NotificationKind.VideoSaved => ("Видео сохранено", detail, ToolTipIcon.Info),
-            NotificationKind.RecordingStarted => ("Запись началась", "", ToolTipIcon.Info),
-            NotificationKind.RecordingStopped => ("Запись остановлена", "", ToolTipIcon.Info),
-            NotificationKind.SaveError => ("Ошибка сохранения", detail, ToolTipIcon.Error),
-            NotificationKind.FfmpegNotFound => ("ffmpeg не найден", string.IsNullOrEmpty(detail) ? "Положите ffmpeg.exe рядом с программой или в app-data." : detail, ToolTipIcon.Error),
-            NotificationKind.HotkeyConflict => ("Горячая клавиша занята", "Комбинация назначена нескольким действиям." + (string.IsNullOrEmpty(detail) ? "" : $" ({detail})"), ToolTipIcon.Warning),
-            NotificationKind.Busy => ("Операция выполняется", string.IsNullOrEmpty(detail) ? "Дождитесь завершения текущей операции." : detail, ToolTipIcon.Warning),
-            _ => ("ScreenShh", detail, ToolTipIcon.Info)
+            NotificationKind.ScreenshotSaved => (Strings.NotifyScreenshotSavedTitle, detail, ToolTipIcon.Info),
+            NotificationKind.ScreenshotCopied => (Strings.NotifyScreenshotCopiedTitle, string.IsNullOrEmpty(detail) ? Strings.NotifyScreenshotCopiedHint : detail, ToolTipIcon.Info),
+            NotificationKind.VideoSaved => (Strings.NotifyVideoSavedTitle, detail, ToolTipIcon.Info),
+            NotificationKind.RecordingStarted => (Strings.NotifyRecordingStartedTitle, "", ToolTipIcon.Info),
+            NotificationKind.RecordingStopped => (Strings.NotifyRecordingStoppedTitle, "", ToolTipIcon.Info),
+            NotificationKind.SaveError => (Strings.NotifySaveErrorTitle, detail, ToolTipIcon.Error),
+            NotificationKind.FfmpegNotFound => (Strings.NotifyFfmpegNotFoundTitle, string.IsNullOrEmpty(detail) ? Strings.FfmpegNotFoundHint : detail, ToolTipIcon.Error),
+            NotificationKind.HotkeyConflict => (Strings.NotifyHotkeyConflictTitle, Strings.HotkeyConflictHint + (string.IsNullOrEmpty(detail) ? "" : $" ({detail})"), ToolTipIcon.Warning),
+            NotificationKind.Busy => (Strings.NotifyBusyTitle, string.IsNullOrEmpty(detail) ? Strings.BusyHint : detail, ToolTipIcon.Warning),
+            _ => (AppInfo.DisplayName, detail, ToolTipIcon.Info)
         };
 }
