@@ -70,9 +70,9 @@ public sealed class RecordingService
     private void StartWith(Func<PixelRect?> select)
     {
         // Checked before taking the gate, so a missing ffmpeg never blocks other operations.
-        if (!_storage.IsFfmpegAvailable(out var normalizedPath))
+        if (!_storage.IsFfmpegAvailable(out var error))
         {
-            _notifier.Notify(NotificationKind.FfmpegNotFound, normalizedPath);
+            _notifier.Notify(NotificationKind.FfmpegNotFound, error);
             return;
         }
         // The gate is held only for selection and start, then released in finally; it does not
@@ -187,11 +187,11 @@ public sealed class RecordingService
         if (r.Success && !string.IsNullOrWhiteSpace(r.Ref?.Url))
         {
             _clipboard.SetText(r.Ref.Url);
-            _notifier.Notify(NotificationKind.VideoSaved, "Загружено — ссылка скопирована в буфер");
+            _notifier.Notify(NotificationKind.VideoSaved, Strings.NotifyUploadedLinkCopied);
         }
         else if (!r.Success)
         {
-            _notifier.Notify(NotificationKind.SaveError, r.ErrorMessage ?? "Ошибка загрузки");
+            _notifier.Notify(NotificationKind.SaveError, r.ErrorMessage ?? Strings.NotifyUploadErrorTitle);
         }
     }
 

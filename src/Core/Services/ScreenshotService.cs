@@ -192,9 +192,9 @@ public sealed class ScreenshotService
 
             // Image saving requires ffmpeg; on its absence the capture is dropped, not kept for a
             // retry.
-            if (!_storage.IsFfmpegAvailable(out var normalizedPath))
+            if (!_storage.IsFfmpegAvailable(out var error))
             {
-                _notifier.Notify(NotificationKind.FfmpegNotFound, normalizedPath);
+                _notifier.Notify(NotificationKind.FfmpegNotFound, error);
                 _storage.DeleteTemp(cap.TempImagePath);
                 return;
             }
@@ -236,11 +236,11 @@ public sealed class ScreenshotService
         {
             _clipboard.SetText(r.Ref.Url);
             // Reuses the ScreenshotSaved kind for the upload message rather than a separate kind.
-            _notifier.Notify(NotificationKind.ScreenshotSaved, $"Загружено — ссылка скопирована в буфер");
+            _notifier.Notify(NotificationKind.ScreenshotSaved, Strings.NotifyUploadedLinkCopied);
         }
         else if (!r.Success)
         {
-            _notifier.Notify(NotificationKind.SaveError, r.ErrorMessage ?? "Ошибка загрузки");
+            _notifier.Notify(NotificationKind.SaveError, r.ErrorMessage ?? Strings.NotifyUploadErrorTitle);
         }
     }
 
