@@ -52,7 +52,7 @@ public sealed class LoginForm : WebForm
                 // Send config to web
                 PostToWeb(JsonSerializer.Serialize(new { type = "config", config = _configJson }));
                 // Send saved server URL
-                var cfg = AppConfig();
+                var cfg = LoadSavedConfig();
                 // The saved URL is sent only when non-blank; with no settings file or an
                 // unreadable one nothing is prefilled.
                 if (!string.IsNullOrWhiteSpace(cfg?.ServerUrl))
@@ -86,7 +86,7 @@ public sealed class LoginForm : WebForm
     /// Reads settings.json directly on each call; returns null on a missing file or any read or
     /// parse error.
     /// </summary>
-    private static AppConfig? AppConfig()
+    private static AppConfig? LoadSavedConfig()
     {
         try
         {
