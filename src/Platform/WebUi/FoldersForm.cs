@@ -100,9 +100,9 @@ public sealed class FoldersForm : WebForm
             if (doc.RootElement.TryGetProperty("defaults", out var defs))
             {
                 if (defs.TryGetProperty("screenshot", out var ss) && ss.TryGetProperty("folderId", out var ssId))
-                { var id0 = ssId.GetRawText(); ssName = FindName(topLevel, id0) ?? FindName(favsArr, id0) ?? $"#{id0}"; }
+                { var id = ssId.GetRawText(); ssName = FindName(topLevel, id) ?? FindName(favsArr, id) ?? $"#{id}"; }
                 if (defs.TryGetProperty("video", out var vid) && vid.TryGetProperty("folderId", out var vidId))
-                { var id1 = vidId.GetRawText(); vidName = FindName(topLevel, id1) ?? FindName(favsArr, id1) ?? $"#{id1}"; }
+                { var id = vidId.GetRawText(); vidName = FindName(topLevel, id) ?? FindName(favsArr, id) ?? $"#{id}"; }
             }
 
             DebugLog.Write($"Parsed: topLevel={topLevel.Count} favs={favsArr.Count} total={total}");
@@ -121,7 +121,7 @@ public sealed class FoldersForm : WebForm
             // Group by company
             foreach (var group in GroupByCompany(topLevel))
             {
-                hb.Append($"<div class=\"section-title\">{NetEsc(group.Key)}</div>");
+                hb.Append($"<div class=\"section-title\">{HtmlEscape(group.Key)}</div>");
                 hb.Append("<div class=\"grid\">");
                 foreach (var f in group.Value) hb.Append(BuildCard(f));
                 hb.Append("</div>");
@@ -157,19 +157,19 @@ public sealed class FoldersForm : WebForm
 
     private static string BuildCard(JsonElement f)
     {
-        var name = NetEsc(GetString(f, "name"));
+        var name = HtmlEscape(GetString(f, "name"));
         // The URL sits in a single-quoted JS string inside a double-quoted onclick attribute. So
         // JS escaping comes first, then HTML escaping, which the attribute decodes before the
         // script runs.
-        var url = NetEsc(GetString(f, "openUrl").Replace("\\", "\\\\").Replace("'", "\\'"));
-        var cover = NetEsc(GetString(f, "coverUrl"));
+        var url = HtmlEscape(GetString(f, "openUrl").Replace("\\", "\\\\").Replace("'", "\\'"));
+        var cover = HtmlEscape(GetString(f, "coverUrl"));
         bool hasCover = !string.IsNullOrEmpty(cover);
         // A flag is set only when the JSON value is literally true.
         bool isScreenshot = f.TryGetProperty("isDefaultScreenshotTarget", out var ds) && ds.ValueKind == JsonValueKind.True;
         bool isVideo = f.TryGetProperty("isDefaultVideoTarget", out var dv) && dv.ValueKind == JsonValueKind.True;
         bool isFav = f.TryGetProperty("isScreenshhFavorite", out var fv) && fv.ValueKind == JsonValueKind.True;
         var hb = new StringBuilder();
-        hb.Append($"<div class=\"card\" data-id=\"{NetEsc(f.GetProperty("id").GetRawText())}\" data-project=\"{NetEsc(GetString(f, "project"))}\" onclick=\"window.Native.post({{type:'openUrl',url:'{url}'}})\">");
+        hb.Append($"<div class=\"card\" data-id=\"{HtmlEscape(f.GetProperty("id").GetRawText())}\" data-project=\"{HtmlEscape(GetString(f, "project"))}\" onclick=\"window.Native.post({{type:'openUrl',url:'{url}'}})\">");
         hb.Append("<div class=\"card-cover\">");
         if (hasCover)
             hb.Append($"<img src=\"{cover}\" />");
@@ -216,7 +216,7 @@ public sealed class FoldersForm : WebForm
     /// &amp; is replaced first, so the entities added after it are not escaped twice. Single quotes
     /// are left as they are.
     /// </summary>
-    private static string NetEsc(string s) => s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+    private static string HtmlEscape(string s) => s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
 
     private static string? FindName(List<JsonElement> list, string id)
     {
