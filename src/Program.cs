@@ -17,7 +17,7 @@ static class Program
     static void Main()
     {
         // Защита от двойного запуска (повторные хоткеи, два экземпляра трея, всплывающие окна).
-        _mutex = new Mutex(initiallyOwned: true, @"ScreenShh.SingleInstance.A4F1", out bool createdNew);
+        _mutex = new Mutex(initiallyOwned: true, ScreenShh.Config.AppInfo.SingleInstanceMutex, out bool createdNew);
         if (!createdNew)
         {
             // Уже запущен — выходим молча (второй экземпляр не создаёт второй значок в трее).
@@ -28,12 +28,12 @@ static class Program
         if (Environment.OSVersion.Platform == PlatformID.Win32NT) Platform.Native.NativeMethods.SetProcessDpiAwarenessContext(Platform.Native.NativeMethods.DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2);
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
-        // Встроенный ffmpeg из бандла кладём в AppData (v1.0.4), чтобы рядом с exe ничего не было.
+        // Встроенный ffmpeg из бандла кладём в AppData, чтобы рядом с exe ничего не было.
         BundleExtractor.EnsureExtracted();
 
         var config = new WinConfigProvider();
 
-        // Консоль отладки (v1.0.5): если включена в настройках «ffmpeg / Отладка» —
+        // Консоль отладки: если включена в настройках «ffmpeg / Отладка» —
         // поднимаем её на старте, чтобы видеть полный вывод ffmpeg (включая падения).
         try {
             var startCfg = config.Load();
@@ -52,7 +52,7 @@ static class Program
         var uiHost = new WinUiHost();
         var notifier = new WinNotifier(tray.NotifyIcon);
 
-        // --- Интеграция с сервером (v3.0) ---
+        // --- Интеграция с сервером ---
         var cred = new WinCredentialStore();
         var serverClient = new WinServerClient();
         var serverIntegration = new ServerIntegrationService(
@@ -69,7 +69,7 @@ static class Program
         var recording = new RecordingService(recorder, selector, picker, storage, uiHost,
             clipboard, notifier, gate, getConfig, serverIntegration);
 
-        // Инфраструктура Runner (v3.1)
+        // Инфраструктура Runner
         var codexCli = new CodexCliExecutor();
         var codexApp = new CodexAppServerExecutor();
         var codexThreadStore = new CodexWorkflowThreadStore();
