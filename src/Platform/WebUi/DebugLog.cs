@@ -46,14 +46,13 @@ public sealed class DebugLog : Form
         Width = 700; Height = 400;
         StartPosition = FormStartPosition.CenterScreen;
         TopMost = true;
-        var box = new TextBox
+        _box = new TextBox
         {
             Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
             Dock = DockStyle.Fill, Font = new Font("Consolas", 10),
             BackColor = System.Drawing.Color.FromArgb(18, 18, 20),
             ForeColor = System.Drawing.Color.FromArgb(212, 255, 38)
         };
-        _box = box;
         Controls.Add(_box);
     }
 }
