@@ -110,7 +110,7 @@ public class WebForm : System.Windows.Forms.Form
                 Native.NativeMethods.SendMessage(
                     Handle,
                     Native.NativeMethods.WM_NCLBUTTONDOWN,
-                    (IntPtr)Native.NativeMethods.HTCAPTION,
+                    Native.NativeMethods.HTCAPTION,
                     IntPtr.Zero);
             }));
             return true;
