@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using ScreenShh.Config;
 using ScreenShh.Core.Config;
 
 namespace ScreenShh.Core.Services;
@@ -140,7 +141,7 @@ public sealed class CodexAppServerExecutor
         {
             await RequestAsync("initialize", new
             {
-                clientInfo = new { name = "screenshh", title = "ScreenShh", version = "0.1.0" },
+                clientInfo = new { name = "screenshh", title = AppInfo.DisplayName, version = AppInfo.Version },
                 capabilities = new { experimentalApi = true }
             }, token);
             // The initialized notification must follow the initialize response before other
@@ -317,7 +318,7 @@ public sealed class CodexAppServerExecutor
             {
                 // A malformed or unexpected line is logged and skipped so the reader loop keeps
                 // running.
-                CodexWorkflowRunnerLog.Error($"app-server: failed to handle stdout line: " + Truncate(line, 400), ex);
+                CodexWorkflowRunnerLog.Error("app-server: failed to handle stdout line: " + Truncate(line, 400), ex);
             }
         }
 
