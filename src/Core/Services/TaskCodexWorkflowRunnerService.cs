@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text.Json;
 using ScreenShh.Core.Config;
 using ScreenShh.Core.Domain;
-using SysIo = System.IO;
 
 namespace ScreenShh.Core.Services;
 
@@ -445,7 +444,7 @@ public sealed class TaskCodexWorkflowRunnerService
     private static string? ResolveWorktree(CodexRun run, AppConfig config)
     {
         var runWorktree = CleanPath(run.WorktreePath);
-        if (runWorktree is not null && SysIo.Directory.Exists(runWorktree))
+        if (runWorktree is not null && Directory.Exists(runWorktree))
         {
             return runWorktree;
         }
@@ -457,13 +456,13 @@ public sealed class TaskCodexWorkflowRunnerService
         }
 
         var configured = CleanPath(config.CodexWorkflowWorktreePath);
-        if (configured is not null && SysIo.Directory.Exists(configured))
+        if (configured is not null && Directory.Exists(configured))
         {
             return configured;
         }
 
         var envPath = CleanPath(Environment.GetEnvironmentVariable("TASK_CODEX_CLI_CWD"));
-        if (envPath is not null && SysIo.Directory.Exists(envPath))
+        if (envPath is not null && Directory.Exists(envPath))
         {
             return envPath;
         }
@@ -487,7 +486,7 @@ public sealed class TaskCodexWorkflowRunnerService
                 string candidate;
                 try
                 {
-                    candidate = SysIo.Path.GetFullPath(SysIo.Path.Combine(root, candidateName));
+                    candidate = Path.GetFullPath(Path.Combine(root, candidateName));
                 }
                 catch
                 {
@@ -517,9 +516,9 @@ public sealed class TaskCodexWorkflowRunnerService
                 @"Y:\var\dev",
                 @"C:\var\dev",
                 @"D:\var\dev",
-                SysIo.Path.Combine(profile, "dev"),
-                SysIo.Path.Combine(profile, "projects"),
-                SysIo.Path.Combine(profile, "source", "repos")
+                Path.Combine(profile, "dev"),
+                Path.Combine(profile, "projects"),
+                Path.Combine(profile, "source", "repos")
             })
             .Where(path => !string.IsNullOrWhiteSpace(path))
             .Select(path => path.Trim().Trim('"'))
@@ -555,15 +554,15 @@ public sealed class TaskCodexWorkflowRunnerService
     {
         try
         {
-            if (!SysIo.Directory.Exists(path))
+            if (!Directory.Exists(path))
             {
                 return false;
             }
 
             // A folder counts as a project if it holds any of .git, package.json or AGENTS.md.
-            return SysIo.Directory.Exists(SysIo.Path.Combine(path, ".git"))
-                || SysIo.File.Exists(SysIo.Path.Combine(path, "package.json"))
-                || SysIo.File.Exists(SysIo.Path.Combine(path, "AGENTS.md"));
+            return Directory.Exists(Path.Combine(path, ".git"))
+                || File.Exists(Path.Combine(path, "package.json"))
+                || File.Exists(Path.Combine(path, "AGENTS.md"));
         }
         catch
         {
